@@ -88,7 +88,7 @@ public static class CartridgeExport
         int mode = (int)format.Mode;
         int banksPerScreen = BanksPerScreen(format);
         bool scans = format.Layout == ScreenLayout.Overscan;
-        var asm = new Z80Assembler();
+        var asm = new Z80Assembler(0);
         asm.Emit(0xf3); // di
         asm.Emit(0x31, 0xf0, 0xbf); // ld sp, &bff0
         asm.Emit(0xed, 0x56); // im 1
@@ -138,7 +138,7 @@ public static class CartridgeExport
         asm.Emit(0x7e, 0xfe, 0xff, 0xc8); // ld a,(hl) / cp 255 / ret z
         asm.Emit(0x01, 0x00, 0xbc, 0xed, 0x79); // ld bc,&bc00 / out (c),a
         asm.Emit(0x23, 0x7e, 0x04, 0xed, 0x79, 0x23); // inc hl / ld a,(hl) / inc b / out (c),a / inc hl
-        asm.Jr("", 0x18);
+        asm.Jr("setcrtc", 0x18);
 
         PlusPalette.EmitKeyWait(asm);
 

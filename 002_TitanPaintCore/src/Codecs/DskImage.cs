@@ -5,13 +5,6 @@ using System.Linq;
 using System.Text;
 namespace TitanPaint.Core.Codecs;
 /// <summary>
-/// One file of a disc image.
-/// </summary>
-public sealed record DiscFile(int User, string Name, string Extension, byte[] Content)
-{
-    public string FullName => Extension.Length > 0 ? Name + "." + Extension : Name;
-}
-/// <summary>
 /// A CPCEMU disc image (.DSK) with an AMSDOS/CP/M file system.
 /// </summary>
 /// <remarks>
@@ -229,8 +222,8 @@ public sealed class DskImage
                 // A standard image gives the size only as the code N, meaning 128 << N, capped at
                 // N = 6. An extended image stores the actual length and falls back to the code
                 // when that is 0.
-                int len = extended ? info[6] | (info[7] << 8) : RecordSize << Math.Min(6, info[3]);
-                if (len == 0) len = RecordSize << Math.Min(6, info[3]);
+                int len = extended ? info[6] | (info[7] << 8) : RecordSize << Math.Min(6, (int)info[3]);
+                if (len == 0) len = RecordSize << Math.Min(6, (int)info[3]);
                 // Only side 0 is kept, a sector running past the track is dropped, and at most 512
                 // bytes are kept. The offset still moves by the full length.
                 if (side == 0 && offset + Math.Min(len, SectorSize) <= ti.Length)

@@ -57,9 +57,9 @@ internal sealed class Z80Assembler
     public void Jp(string label) => Absolute(0xC3, label);
 
     /// <summary>JR with condition (0x20 = NZ, 0x30 = NC, 0x18 = always) to a label.</summary>
-    public void Jr(string label, int condition = 0x18)
+    public void Jr(string label, int sense = 0x18)
     {
-        Emit(condition, 0x00);
+        Emit(sense, 0x00);
         // The fixup points at the displacement byte, which is the last one emitted.
         fixups.Add((bytes.Count - 1, label, true));
     }

@@ -38,7 +38,7 @@ public static class CpcCoordinates
     /// </summary>
     public static (int X, int Y)? ToBasicGraphics(ScreenFormat format, int x, int yFromTop)
     {
-        if (format.Layout != ScreenLayout.FixedChipGrid)
+        if (format.Layout != ScreenLayout.Standard)
         {
             return null;
         }

@@ -8,6 +8,5 @@ public enum MachineKind { Classic, Plus }
 /// The project reader rejects any mode above 2.
 /// </summary>
 public enum ScreenMode { Mode0 = 0, Mode1 = 1, Mode2 = 2 }
-public enum ScreenLayout { Standard, Overscan, Sprites }
 
 public enum DisplayProfile { Reference, Monitor }

@@ -1,0 +1,34 @@
+using TitanPaint.Core.Codecs;
+using TitanPaint.Core.Hardware;
+using TitanPaint.Core.Projects;
+
+namespace TitanPaint.Core.Tests;
+
+public class ProjectFileTests
+{
+    [Theory]
+    [InlineData(MachineKind.Classic, ScreenMode.Mode1, ScreenLayout.Standard)]
+    [InlineData(MachineKind.Plus, ScreenMode.Mode0, ScreenLayout.Sprites)]
+    public void SavedProjectOpensTheSame(MachineKind machine, ScreenMode mode, ScreenLayout layout)
+    {
+        var project = new Project(machine, ScreenFormat.Create(mode, layout));
+        for (int page = 0; page < Project.PageCount; page++)
+        {
+            var image = project.Pages[page].Image;
+            for (int x = 0; x < image.Width; x += 3)
+                image[x, (x + page * 7) % image.Height] = (byte)((x + page) % image.InkCount);
+        }
+        project.Palette[1] = machine == MachineKind.Plus ? HardwareColor.Plus(10, 3, 5) : HardwareColor.Classic(15);
+        project.Palette.Border = project.Palette[1];
+        project.ActivePageIndex = 5;
+
+        var read = TtpFile.Read(TtpFile.Write(project));
+
+        Assert.Equal(machine, read.Machine);
+        Assert.Equal(project.Format, read.Format);
+        Assert.Equal(project.Palette, read.Palette);
+        Assert.Equal(5, read.ActivePageIndex);
+        for (int page = 0; page < Project.PageCount; page++)
+            Assert.True(read.Pages[page].Image.ContentEquals(project.Pages[page].Image));
+    }
+}
