@@ -22,10 +22,10 @@ public partial class App : Application {
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
         var machine = Enum.TryParse<MachineKind>(settings.LastMachine, out var savedMachine)
-            ? savedMachine : MachineKind.Paintbox;
-        // A stored number that names no defined mode falls back to the 640x400x16 default.
-        var savedMode = Enum.IsDefined<ScreenMode>((ScreenMode)settings.LastMode) ? (ScreenMode)settings.LastMode : ScreenMode.Mode640x400x16;
-        var savedLayout = Enum.TryParse<ScreenLayout>(settings.LastLayout, out var parsedLayout) ? parsedLayout : ScreenLayout.Row;
+            ? savedMachine : MachineKind.Classic;
+        // A stored number that names no defined mode falls back to the mode 0 default.
+        var savedMode = Enum.IsDefined<ScreenMode>((ScreenMode)settings.LastMode) ? (ScreenMode)settings.LastMode : ScreenMode.Mode0;
+        var savedLayout = Enum.TryParse<ScreenLayout>(settings.LastLayout, out var parsedLayout) ? parsedLayout : ScreenLayout.Standard;
         var splash = new SplashWindow(machine, ScreenFormat.Create(savedMode, savedLayout));
         // Cancelling the splash ends the app without saving the choice.
         if (splash.ShowDialog() != true) {

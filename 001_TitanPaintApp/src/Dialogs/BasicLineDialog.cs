@@ -13,9 +13,9 @@ public sealed class BasicLineDialog : DialogBase
 {
     public BasicLineDialog(Window owner, Palette palette, ScreenMode mode) : base(owner, Loc.Get("Basic.Title"))
     {
-        // The BASIC ink line exists only for the S1800; other machines get a notice and a single
+        // The BASIC ink line exists only for the Classic; other machines get a notice and a single
         // close button.
-        if (palette.Machine != MachineKind.S1800)
+        if (palette.Machine != MachineKind.Classic)
         {
             Body.Children.Add(Paragraph(Loc.Get("Basic.PlusUnavailable"), 460));
             AddButton(Loc.Get("Common.Close"), true, true, true);

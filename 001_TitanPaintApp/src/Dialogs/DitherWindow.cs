@@ -11,6 +11,7 @@ using TitanPaint.App.Services;
 using TitanPaint.App.ViewModels;
 using TitanPaint.Core.Hardware;
 using TitanPaint.Core.Tools;
+using Brush = System.Windows.Media.Brush;
 
 /// <summary>Floating dither control — the pattern tiles previewed in the
 /// current inks, the second-ink fill toggle and the small step buttons for
@@ -90,7 +91,7 @@ public sealed class DitherWindow : DialogBase
             Foreground = (Brush)FindResource("Brush.TextMuted"), Margin = new(0, 12, 0, 0)
         });
 
-        var close = AddButton(Loc.Get("Common.Close"), cancel: true);
+        var close = AddButton(Loc.Get("Common.Close"), isCancel: true);
         close.Click += (_, __) => Close();
 
         vm.PropertyChanged += OnChanged;
@@ -117,7 +118,7 @@ public sealed class DitherWindow : DialogBase
         // The tiles swatch the CURRENT ink colours, so re-render them when
         // the palette changes — the same pattern reads as a different
         // contrast for every primary/secondary combination.
-        if (e.Kind is ChangeKind.Structural or ChangeKind.Palette) Sync();
+        if (e.Kind is ChangeKind.Project or ChangeKind.Palette) Sync();
     }
 
     private void Sync()

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -260,15 +261,15 @@ public sealed class ImportDialog : DialogBase
         // shown.
         Result = result;
         ResultPalette = resultPalette;
-        // The dialog preview is always the real-aspect image in the as-shown mode.
+        // The dialog preview is always the real-aspect image in the reference profile.
         (int scaleX, int scaleY) = ImageRenderer.RealAspectScale(format.Mode);
         (int previewWidth, int previewHeight, int[] realPixels) = ImageRenderer.RenderScaled(result, resultPalette,
-            DisplayProfile.AsShown, scaleX, scaleY);
+            DisplayProfile.Reference, scaleX, scaleY);
         preview.Source = ImageFiles.ToBitmap(realPixels, previewWidth, previewHeight);
         Rgb24 border = resultPalette.Border.DisplayRgb;
         previewFrame.Background = new SolidColorBrush(Color.FromRgb(border.R, border.G, border.B));
-        // The S1800 has 27 selectable inks; the other machine kind is given 4096.
-        int inkLimit = resultPalette.Machine == MachineKind.S1800 ? 27 : 4096;
+        // The Classic has 27 selectable inks; the other machine kind is given 4096.
+        int inkLimit = resultPalette.Machine == MachineKind.Classic ? 27 : 4096;
         info.Text = Options.Palette == ImportPalette.Optimal
             ? Loc.Format("Import.OptimalInfo", format.InkCount, inkLimit)
             : Loc.Format("Import.KeepInfo", format.InkCount);

@@ -9,6 +9,7 @@ using TitanPaint.App.Services;
 using TitanPaint.App.ViewModels;
 using TitanPaint.Core.Imaging;
 using TitanPaint.Core.Text;
+using TextOptions = System.Windows.Media.TextOptions;
 
 namespace TitanPaint.App.Dialogs;
 

@@ -3,14 +3,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using TitanPaint.App.Dialogs;
-using TitanPaint.App.Imaging;
-using TitanPaint.App.Printing;
 using TitanPaint.App.Services;
-using TitanPaint.Core.Formats;
 using TitanPaint.Core.Imaging;
-using TitanPaint.Core.Palette;
-using TitanPaint.Core.Project;
-using TitanPaint.Core.Themes;
 
 namespace TitanPaint.App.ViewModels;
 

@@ -93,7 +93,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     // How the colours are shown: as the hardware shows them or as monitor RGB.
     public DisplayProfile Profile =>
-        MonitorRendering ? DisplayProfile.MonitorRgb : DisplayProfile.CpcHardware;
+        MonitorRendering ? DisplayProfile.Monitor : DisplayProfile.Reference;
 
     /// Off is the hardware picture, as a CPC would show it.
     public bool MonitorRendering
@@ -390,8 +390,8 @@ public sealed partial class MainViewModel : ObservableObject
         History.RecordColours(
             ActivePage,
             [(pen, previous, color)],
-            before: null,
-            after: null);
+            pixelsBefore: null,
+            pixelsAfter: null);
         IsModified = true;
         RefreshInkText();
         Raise(ChangeKind.Palette);
@@ -412,7 +412,7 @@ public sealed partial class MainViewModel : ObservableObject
             edits.Add((pen, Palette[pen], palette[pen]));
             Palette[pen] = palette[pen];
         }
-        History.RecordColours(ActivePage, edits, before: null, after: null);
+        History.RecordColours(ActivePage, edits, pixelsBefore: null, pixelsAfter: null);
         IsModified = true;
         RefreshInkText();
         Raise(ChangeKind.Palette);
@@ -902,7 +902,6 @@ public sealed partial class MainViewModel : ObservableObject
         {
             case ToolKind.Pencil:
             case ToolKind.Freehand:
-            case ToolKind.SurfacePenFreehand or ToolKind.SurfacePenLine or ToolKind.SurfacePenTrail:
                 // A click without a drag still leaves a dot.
                 strokePlot!(x, y);
                 break;
@@ -940,8 +939,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// Freehand and pencil work a line continuously, spray counts as a trail.
-    private bool DrawsTrail => Tool is ToolKind.Pencil or ToolKind.Freehand or
-        ToolKind.SurfacePenFreehand or ToolKind.SurfacePenLine or ToolKind.SurfacePenTrail or ToolKind.Spray;
+    private bool DrawsTrail => Tool is ToolKind.Pencil or ToolKind.Freehand or ToolKind.Spray;
 
     /// Before the shown page changes: takes the text run and any stroke
     /// in progress off the pages.
@@ -1173,7 +1171,6 @@ public sealed partial class MainViewModel : ObservableObject
                         strokePlot!(x, y);
                         break;
                     case ToolKind.Freehand:
-                    case ToolKind.SurfacePenFreehand or ToolKind.SurfacePenLine or ToolKind.SurfacePenTrail:
                         // A line from the last point, so fast moves leave no gaps.
                         Raster.Line(lastX, lastY, x, y, strokePlot!);
                         break;

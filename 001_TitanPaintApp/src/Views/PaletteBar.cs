@@ -135,7 +135,7 @@ public sealed class PaletteBar : Grid
         {
             // Only a new document or a palette change alters the swatches' count or colors. Other
             // change kinds leave the strip as it is.
-            if (e.Kind is ChangeKind.New or ChangeKind.Palette)
+            if (e.Kind is ChangeKind.Project or ChangeKind.Palette)
             {
                 Rebuild();
                 UpdateDitherGlyph();
