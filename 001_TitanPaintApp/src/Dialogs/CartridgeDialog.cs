@@ -43,34 +43,7 @@ public sealed class CartridgeDialog : DialogBase
         kind.Children.Add(slideShow);
         Body.Children.Add(kind);
 
-        var pages = new WrapPanel { Margin = new Thickness(2, 10, 0, 6), MaxWidth = 480 };
-
-        // Default to every page that has something on it; if every page is blank,
-        // default to the active page alone.
-        bool anyContent = Enumerable.Range(0, 8).Any(p => !isBlank(p));
-
-        for (int p = 0; p < 8; p++)
-        {
-            bool blank = isBlank(p);
-            var text = new TextBlock();
-            text.Inlines.Add($"{p + 1} · {Loc.PageName(p, false)}");
-            if (blank)
-                text.Inlines.Add(new System.Windows.Documents.Run("  (" + Loc.Get("Copy.Empty") + ")") { Foreground = (Brush)FindResource("Brush.TextMuted") });
-
-            pageBoxes[p] = new CheckBox
-            {
-                Content = text,
-                IsChecked = anyContent ? !blank : p == activePage,
-                Margin = new Thickness(0, 0, 18, 8),
-                MinWidth = 130,
-            };
-            // Click rather than Checked/Unchecked, so only user toggles trigger a refresh, not the
-            // initial IsChecked assignment.
-            pageBoxes[p].Click += (_, _) => Update();
-            pages.Children.Add(pageBoxes[p]);
-        }
-
-        Body.Children.Add(pages);
+        Body.Children.Add(PageBoxes(pageBoxes, activePage, isBlank, Update));
 
         Body.Children.Add(new Border
         {
@@ -131,7 +104,39 @@ public sealed class CartridgeDialog : DialogBase
         }
     }
 
-    private static TextBlock Section(string key) => new()
+    /// <summary>A box for each of the eight pages, ticked where the page has something on it.</summary>
+    internal static WrapPanel PageBoxes(CheckBox[] pageBoxes, int activePage, Func<int, bool> isBlank, Action changed)
+    {
+        var pages = new WrapPanel { Margin = new Thickness(2, 10, 0, 6), MaxWidth = 480 };
+
+        // Default to every page that has something on it; if every page is blank,
+        // default to the active page alone.
+        bool anyContent = Enumerable.Range(0, 8).Any(p => !isBlank(p));
+
+        for (int p = 0; p < 8; p++)
+        {
+            bool blank = isBlank(p);
+            var text = new TextBlock();
+            text.Inlines.Add($"{p + 1} · {Loc.PageName(p, false)}");
+            if (blank)
+                text.Inlines.Add(new System.Windows.Documents.Run("  (" + Loc.Get("Copy.Empty") + ")") { Foreground = (Brush)Application.Current.FindResource("Brush.TextMuted") });
+
+            pageBoxes[p] = new CheckBox
+            {
+                Content = text,
+                IsChecked = anyContent ? !blank : p == activePage,
+                Margin = new Thickness(0, 0, 18, 8),
+                MinWidth = 130,
+            };
+            // Click rather than Checked/Unchecked, so only user toggles trigger a refresh, not the
+            // initial IsChecked assignment.
+            pageBoxes[p].Click += (_, _) => changed();
+            pages.Children.Add(pageBoxes[p]);
+        }
+        return pages;
+    }
+
+    internal static TextBlock Section(string key) => new()
     {
         Text = Loc.Get(key),
         Style = (Style)Application.Current.FindResource("Text.Section"),
@@ -139,7 +144,7 @@ public sealed class CartridgeDialog : DialogBase
     };
 
     /// <summary>A radio button laid out as a card with a title and a detail line.</summary>
-    private RadioButton Card(string group, string titleKey, string detail)
+    internal static RadioButton Card(string group, string titleKey, string detail)
     {
         var content = new StackPanel();
         content.Children.Add(new TextBlock { Text = Loc.Get(titleKey), FontWeight = FontWeights.SemiBold, FontSize = 13 });
@@ -148,14 +153,14 @@ public sealed class CartridgeDialog : DialogBase
             Text = detail,
             FontSize = 11.5,
             TextWrapping = TextWrapping.Wrap,
-            Foreground = (Brush)FindResource("Brush.TextMuted"),
+            Foreground = (Brush)Application.Current.FindResource("Brush.TextMuted"),
             Margin = new Thickness(0, 3, 0, 0),
         });
 
         return new RadioButton
         {
             GroupName = group,
-            Style = (Style)FindResource("Card"),
+            Style = (Style)Application.Current.FindResource("Card"),
             Content = content,
             Width = 225,
         };
