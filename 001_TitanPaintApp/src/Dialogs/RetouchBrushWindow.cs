@@ -31,6 +31,34 @@ public sealed class RetouchBrushWindow : DialogBase
     /// </summary>
     private bool syncing;
 
+    public RetouchBrushWindow(Window owner, MainViewModel vm) : base(owner, Loc.Get("Retouch." + vm.Tool).TrimEnd('…'))
+    {
+        this.vm = vm;
+        tool = vm.Tool;
+        ShowInTaskbar = false;
+
+        var (width, height) = vm.RetouchBrushSize(tool);
+        var sizes = new Grid();
+        sizes.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        sizes.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
+        sizes.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(52) });
+        widthSlider = AddRow(sizes, 0, Loc.Get("Grid.Width"), width);
+        heightSlider = AddRow(sizes, 1, Loc.Get("Grid.Height"), height);
+        Body.Children.Add(sizes);
+        // Only the shading tools work on a zone; the sponge has the sizes alone.
+        if (tool is ToolKind.Shade or ToolKind.Darken) BuildZone();
+
+        AddButton(Loc.Get("Common.Close"), isCancel: true).Click += (_, _) => Close();
+
+        vm.PropertyChanged += OnToolChanged;
+        // The view model outlives the window, so both handlers go when it closes.
+        Closed += (_, _) =>
+        {
+            vm.PropertyChanged -= OnToolChanged;
+            vm.RetouchZoneChanged -= OnZoneChanged;
+        };
+    }
+
     private void BuildZone()
     {
         Body.Children.Add(new TextBlock { Text = Loc.Get("Retouch.Zone"), Style = (Style)Application.Current.FindResource("Text.Section"), Margin = new Thickness(0, 16, 0, 6) });

@@ -243,6 +243,27 @@ public partial class CanvasView : UserControl
         return ((int)Math.Floor(p.X / pixelW), (int)Math.Floor(p.Y / pixelH));
     }
 
+    private void OnMouseDown(object sender, MouseButtonEventArgs e)
+    {
+        // Pan mode keeps the pointer for itself (OnPanDown), and a stroke under way keeps its
+        // button.
+        if (vm == null || panMode || strokeButton is not null) return;
+        var (x, y) = PixelAt(e);
+        // The middle button picks the ink under the pointer.
+        if (e.ChangedButton == MouseButton.Middle)
+        {
+            vm.PickInk(x, y, false);
+            return;
+        }
+        if (e.ChangedButton is not (MouseButton.Left or MouseButton.Right)) return;
+        strokeButton = e.ChangedButton;
+        Surface.CaptureMouse();
+        // The pressed pixel is the stroke's first, so moves within it are dropped.
+        lastPixelX = x;
+        lastPixelY = y;
+        vm.StrokeBegin(x, y, e.ChangedButton == MouseButton.Right);
+    }
+
     private void OnMouseMove(object sender, MouseEventArgs e)
     {
         if (vm == null) return;
