@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Media;
 using TitanPaint.Core.Tools;
+using Brush = System.Windows.Media.Brush;
 
 namespace TitanPaint.App.Rendering;
 
