@@ -89,11 +89,12 @@ public sealed class Brush
         return Make(width, height, (x, y) =>
         {
             // Each new pixel's centre, in screen units from the middle, turned back onto the
-            // original brush.
+            // original brush. A centre can land on the line between two pixels (a quarter turn
+            // on wide pixels); the 1e-9 makes it take the one after, whatever the rounding.
             double u = (x + 0.5) * pixelWidthUnits - width * pixelWidthUnits / 2.0;
             double v = (y + 0.5) * pixelHeightUnits - height * pixelHeightUnits / 2.0;
-            int sx = (int)Math.Floor((u * cos + v * sin + w / 2) / pixelWidthUnits);
-            int sy = (int)Math.Floor((v * cos - u * sin + h / 2) / pixelHeightUnits);
+            int sx = (int)Math.Floor((u * cos + v * sin + w / 2) / pixelWidthUnits + 1e-9);
+            int sy = (int)Math.Floor((v * cos - u * sin + h / 2) / pixelHeightUnits + 1e-9);
             return sx >= 0 && sx < Width && sy >= 0 && sy < Height ? this[sx, sy] : None;
         });
     }
