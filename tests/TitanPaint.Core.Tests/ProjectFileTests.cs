@@ -31,4 +31,28 @@ public class ProjectFileTests
         for (int page = 0; page < Project.PageCount; page++)
             Assert.True(read.Pages[page].Image.ContentEquals(project.Pages[page].Image));
     }
+
+    // Offsets: the magic, the version word, then INFO's machine, mode and layout bytes.
+    [Theory]
+    [InlineData(0, (int)'X')]
+    [InlineData(4, TtpFile.Version + 1)]
+    [InlineData(15, 3)]
+    [InlineData(16, 3)]
+    [InlineData(16, (int)ScreenLayout.Sprites)]
+    public void DamagedHeaderIsRefused(int offset, int value)
+    {
+        var file = TtpFile.Write(new Project(MachineKind.Classic, ScreenFormat.Standard(ScreenMode.Mode1)));
+        file[offset] = (byte)value;
+
+        Assert.Throws<InvalidDataException>(() => TtpFile.Read(file));
+    }
+
+    [Fact]
+    public void TruncatedFileIsRefused()
+    {
+        var file = TtpFile.Write(new Project(MachineKind.Plus, ScreenFormat.Overscan(ScreenMode.Mode2)));
+
+        for (int length = 0; length < file.Length; length++)
+            Assert.Throws<InvalidDataException>(() => TtpFile.Read(file.AsSpan(0, length)));
+    }
 }
