@@ -54,5 +54,11 @@ public class ProjectFileTests
 
         for (int length = 0; length < file.Length; length++)
             Assert.Throws<InvalidDataException>(() => TtpFile.Read(file.AsSpan(0, length)));
+        // A chunk (here INFO) claiming more than the file holds, by any length.
+        foreach (uint claimed in new[] { 0x7FFFFFFFu, 0xFFFFFFFFu })
+        {
+            BitConverter.TryWriteBytes(file.AsSpan(10), claimed);
+            Assert.Throws<InvalidDataException>(() => TtpFile.Read(file));
+        }
     }
 }

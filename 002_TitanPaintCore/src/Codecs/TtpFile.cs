@@ -83,8 +83,8 @@ public static class TtpFile
             var length = (int)BinaryPrimitives.ReadUInt32LittleEndian(file[(position + 4)..]);
             position += 8;
             // A length of 2^31 or more becomes negative after the cast, and is caught here
-            // together with overruns.
-            if (length < 0 || position + length > file.Length)
+            // together with overruns, which are measured against what is left so no sum overflows.
+            if (length < 0 || length > file.Length - position)
                 throw new InvalidDataException("The project file is truncated.");
             var data = file.Slice(position, length);
             position += length;
