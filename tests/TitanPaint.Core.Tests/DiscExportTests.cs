@@ -38,6 +38,9 @@ public class DiscExportTests
         Assert.Equal(names.Split(' '), DiscExport.FileNames(format, options, machine));
         Assert.Equal(names.Split(' '), result.Files);
         Assert.Equal("RUN\"MYPICS", result.RunCommand);
+        // The dialog's estimate, with the packed sizes it is given, is the space the files take.
+        Assert.Equal(files.Sum(f => DskImage.SpaceFor(f.Content.Length)),
+            DiscExport.SpaceNeeded(format, options, page => DiscExport.ScpSize(project, page), machine));
         var content = files.ToDictionary(f => f.FullName, f => f.Content);
         Assert.Equal(BasicProgram.File("MYPICS", result.Listing), content["MYPICS.BAS"]);
         Assert.Equal(pages.Distinct().Count() > 1, result.Listing[^1].Contains("GOTO"));
