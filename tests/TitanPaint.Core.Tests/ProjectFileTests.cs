@@ -48,8 +48,10 @@ public class ProjectFileTests
     }
 
     [Fact]
-    public void TruncatedFileIsRefused()
+    public void TruncatedOrHeaderlessFileIsRefused()
     {
+        Assert.Throws<InvalidDataException>(() => TtpFile.Read([.. "TTP\x1A"u8, 2, 0, .. "END "u8, 0, 0, 0, 0]));
+
         var file = TtpFile.Write(new Project(MachineKind.Plus, ScreenFormat.Overscan(ScreenMode.Mode2)));
 
         for (int length = 0; length < file.Length; length++)
