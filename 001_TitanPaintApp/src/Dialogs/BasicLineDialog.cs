@@ -13,7 +13,7 @@ public sealed class BasicLineDialog : DialogBase
 {
     public BasicLineDialog(Window owner, Palette palette, ScreenMode mode) : base(owner, Loc.Get("Basic.Title"))
     {
-        // The BASIC ink line exists only for the Classic; other machines get a notice and a single
+        // The BASIC ink line exists only for the classic CPC; other machines get a notice and a single
         // close button.
         if (palette.Machine != MachineKind.Classic)
         {

@@ -268,7 +268,7 @@ public sealed class ImportDialog : DialogBase
         preview.Source = ImageFiles.ToBitmap(realPixels, previewWidth, previewHeight);
         Rgb24 border = resultPalette.Border.DisplayRgb;
         previewFrame.Background = new SolidColorBrush(Color.FromRgb(border.R, border.G, border.B));
-        // The Classic has 27 selectable inks; the other machine kind is given 4096.
+        // The classic CPC has 27 selectable inks; the other machine kind is given 4096.
         int inkLimit = resultPalette.Machine == MachineKind.Classic ? 27 : 4096;
         info.Text = Options.Palette == ImportPalette.Optimal
             ? Loc.Format("Import.OptimalInfo", format.InkCount, inkLimit)
