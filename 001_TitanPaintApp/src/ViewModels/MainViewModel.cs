@@ -902,6 +902,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             case ToolKind.Pencil:
             case ToolKind.Freehand:
+            case ToolKind.Sponge or ToolKind.Shade or ToolKind.Darken:
                 // A click without a drag still leaves a dot.
                 strokePlot!(x, y);
                 break;
@@ -939,7 +940,8 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// Freehand and pencil work a line continuously, spray counts as a trail.
-    private bool DrawsTrail => Tool is ToolKind.Pencil or ToolKind.Freehand or ToolKind.Spray;
+    private bool DrawsTrail => Tool is ToolKind.Pencil or ToolKind.Freehand or
+        ToolKind.Sponge or ToolKind.Shade or ToolKind.Darken or ToolKind.Spray;
 
     /// Before the shown page changes: takes the text run and any stroke
     /// in progress off the pages.
@@ -1171,6 +1173,7 @@ public sealed partial class MainViewModel : ObservableObject
                         strokePlot!(x, y);
                         break;
                     case ToolKind.Freehand:
+                    case ToolKind.Sponge or ToolKind.Shade or ToolKind.Darken:
                         // A line from the last point, so fast moves leave no gaps.
                         Raster.Line(lastX, lastY, x, y, strokePlot!);
                         break;
