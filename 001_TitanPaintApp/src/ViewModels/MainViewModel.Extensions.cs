@@ -662,9 +662,10 @@ public sealed partial class MainViewModel
             // Sponge dabs are spaced by the blend reach.
             var spacing = Math.Min(Retouch.BlendReach(width), Retouch.BlendReach(height));
             var palette = Palette;
-            // Starting far away means the first dab is always drawn.
-            var lastX = int.MinValue;
-            var lastY = int.MinValue;
+            // Starting far away means the first dab is always drawn; half of int.MinValue keeps
+            // the distance from overflowing.
+            var lastX = int.MinValue / 2;
+            var lastY = int.MinValue / 2;
             return (x, y) =>
             {
                 // Points closer than the spacing are skipped, measured along the longer axis.
