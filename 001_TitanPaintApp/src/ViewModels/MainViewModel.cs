@@ -1510,6 +1510,12 @@ public sealed partial class MainViewModel : ObservableObject
             return;
         }
 
+        // Brush zone mode belongs to lighten and darken; any other tool ends it and its zone.
+        if (BrushZoneMode && newValue is not (ToolKind.Shade or ToolKind.Darken))
+        {
+            SetBrushZoneMode(false);
+        }
+
         if (ToolKindInfo.IsBrushGesture(newValue) && !ToolKindInfo.IsBrushGesture(oldValue))
         {
             // Only entering a brush gesture from another kind of tool is remembered, so chained
