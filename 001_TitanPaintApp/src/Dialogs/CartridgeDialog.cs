@@ -53,8 +53,8 @@ public sealed class CartridgeDialog : DialogBase
             Child = summary,
         });
 
-        AddButton(Loc.Get("Common.Cancel"), false, false, false);
-        create = AddButton(Loc.Get("Cartridge.Create"), true, true, true);
+        AddButton(Loc.Get("Common.Cancel"), false, false, true);
+        create = AddButton(Loc.Get("Cartridge.Create"), true, true, false);
 
         // Set before the Checked handlers are attached so this default doesn't fire Update while
         // the summary is still being built; the explicit Update call below does the first refresh.

@@ -121,7 +121,7 @@ public sealed class ColorPickerDialog : DialogBase
         Body.Children.Add(info);
         ShowInfo(current);
 
-        AddButton(Loc.Get("Common.Cancel"), false, false, false);
+        AddButton(Loc.Get("Common.Cancel"), false, false, true);
     }
 
     private void BuildPlus(HardwareColor current)
@@ -176,8 +176,8 @@ public sealed class ColorPickerDialog : DialogBase
         // Called once after all three sliders exist; ValueChanged may fire during construction, so
         // UpdatePlus must not run before sliders[2] and values[2] are set.
         UpdatePlus();
-        AddButton(Loc.Get("Common.Cancel"), false, false, false);
-        AddButton(Loc.Get("Common.Ok"), true, true, true);
+        AddButton(Loc.Get("Common.Cancel"), false, false, true);
+        AddButton(Loc.Get("Common.Ok"), true, true, false);
     }
 
     private void UpdatePlus()

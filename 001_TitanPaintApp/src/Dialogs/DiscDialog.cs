@@ -79,8 +79,8 @@ public sealed class DiscDialog : DialogBase
             Child = summary,
         });
 
-        AddButton(Loc.Get("Common.Cancel"), false, false, false);
-        create = AddButton(Loc.Get("Disc.Create"), true, true, true);
+        AddButton(Loc.Get("Common.Cancel"), false, false, true);
+        create = AddButton(Loc.Get("Disc.Create"), true, true, false);
 
         // Set before the Checked handlers are attached; the explicit Update call below does the
         // first refresh.

@@ -112,8 +112,8 @@ public sealed class ImportDialog : DialogBase
                 Update();
             }
         };
-        AddButton(Loc.Get("Common.Cancel"), false, false, false);
-        AddButton(Loc.Get("Import.Button"), true, true, true);
+        AddButton(Loc.Get("Common.Cancel"), false, false, true);
+        AddButton(Loc.Get("Import.Button"), true, true, false);
     }
 
     /// <summary>Converted page and title palette (valid after OK).</summary>

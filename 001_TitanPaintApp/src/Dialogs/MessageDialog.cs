@@ -14,11 +14,8 @@ public sealed class MessageDialog : DialogBase
     public static bool Confirm(Window owner, string message, string acceptText)
     {
         var box = new MessageDialog(owner, Loc.Get("Confirm.Title"), message);
-        // Cancel is neither default nor cancel; it closes with a false result through its accept
-        // flag.
-        box.AddButton(Loc.Get("Common.Cancel"), accept: false, isDefault: false, isCancel: false);
-        // Escape maps to the accept button here, so pressing Escape confirms rather than cancels.
-        box.AddButton(acceptText, accept: true, isDefault: true, isCancel: true);
+        box.AddButton(Loc.Get("Common.Cancel"), accept: false, isDefault: false, isCancel: true);
+        box.AddButton(acceptText, accept: true, isDefault: true, isCancel: false);
         return box.ShowDialog() == true;
     }
 

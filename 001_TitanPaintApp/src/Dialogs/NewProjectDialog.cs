@@ -13,9 +13,8 @@ public sealed class NewProjectDialog : DialogBase
     {
         picker = new FormatPicker(machine, current);
         Body.Children.Add(picker);
-        AddButton(Loc.Get("Common.Cancel"), accept: false, isDefault: false, isCancel: false);
-        // Escape triggers Create, since it is the cancel button too.
-        AddButton(Loc.Get("New.Create"), accept: true, isDefault: true, isCancel: true);
+        AddButton(Loc.Get("Common.Cancel"), accept: false, isDefault: false, isCancel: true);
+        AddButton(Loc.Get("New.Create"), accept: true, isDefault: true, isCancel: false);
     }
 
     /// <summary>
