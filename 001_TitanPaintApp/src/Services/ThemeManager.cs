@@ -9,7 +9,7 @@ namespace TitanPaint.App.Services;
 public static class ThemeManager
 {
     /// The themes, the settings' default first; each is named in the interface by "Theme." + name.
-    public static IEnumerable<string> Themes { get; } = ["Violet", "Light"];
+    public static IEnumerable<string> Themes { get; } = ["Violet", "Graphite"];
 
     /// Puts the dictionary of `theme` in place of the one applied before.
     public static void Apply(string theme)
