@@ -24,15 +24,15 @@ public class CartridgeExportTests
         var banks = CartridgeExport.ReadBanks(result.Cpr);
         Assert.Equal(1 + 2 * banksPerScreen, banks.Count);
         Assert.Equal(banks.Count, result.Banks);
-        Assert.Equal([1, 4], result.Pages);
+        Assert.Equal([4, 1], result.Pages);
         Assert.All(banks, bank => Assert.Equal(CartridgeExport.BankSize, bank.Length));
         var program = CartridgeExport.Program(project.Format, project.Palette, 2);
         Assert.Equal(program, banks[0][..program.Length]);
         // Bank 0 runs from &0000: di, ld sp, im 1, jp start, and ei ; ret at the interrupt vector.
         Assert.Equal([0xF3, 0x31, 0xF0, 0xBF, 0xED, 0x56, 0xC3, 0x3A, 0x00], banks[0][..9]);
         Assert.Equal([0xFB, 0xC9], banks[0][0x38..0x3A]);
-        byte[] screens = [.. ScreenCodec.Encode(project.Pages[1].Image, project.Format),
-            .. ScreenCodec.Encode(project.Pages[4].Image, project.Format)];
+        byte[] screens = [.. ScreenCodec.Encode(project.Pages[4].Image, project.Format),
+            .. ScreenCodec.Encode(project.Pages[1].Image, project.Format)];
         Assert.Equal(screens, banks.Skip(1).SelectMany(bank => bank));
     }
 

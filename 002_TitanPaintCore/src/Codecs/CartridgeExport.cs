@@ -54,7 +54,7 @@ public static class CartridgeExport
         {
             throw new NotSupportedException(reason);
         }
-        var chosen = pages.Distinct().Order().ToList();
+        var chosen = pages.Distinct().ToList();
         if (chosen.Count == 0) { throw new ArgumentException("No page to put on the cartridge.", nameof(pages)); }
         if (chosen.Any(p => p is < 0 or > 7))
         {
