@@ -30,8 +30,10 @@ public sealed partial class AnimationViewModel : ObservableObject
             frame.PropertyChanged += (_, e) =>
             {
                 // Play needs at least two selected frames, so its enabled state follows every
-                // selection change.
-                if (e.PropertyName == nameof(AnimationFrame.IsSelected)) PlayCommand.NotifyCanExecuteChanged();
+                // selection change, and playback stops when fewer remain.
+                if (e.PropertyName != nameof(AnimationFrame.IsSelected)) return;
+                PlayCommand.NotifyCanExecuteChanged();
+                if (!CanPlay()) IsPlaying = false;
             };
         // Timer steps use the current direction, which a ping-pong bounce reverses.
         timer.Tick += (_, _) => Step(direction, PingPong);
