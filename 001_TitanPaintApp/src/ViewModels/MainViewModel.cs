@@ -181,11 +181,11 @@ public sealed partial class MainViewModel : ObservableObject
 
     private void RememberFile(string? path)
     {
+        // An untitled project, which LoadProject passes through with a null path, is no file.
+        if (path is null) return;
         var recent = settings.RecentFiles;
         // Paths compare without case, so one file opened under two spellings stays one entry.
         recent.RemoveAll(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase));
-        // A null path from an untitled project is also inserted, since LoadProject passes it
-        // through.
         recent.Insert(0, path);
         // The list holds at most 8 entries: a ninth insert drops the oldest.
         if (recent.Count > 8)
