@@ -9,7 +9,11 @@ public sealed partial class AnimationFrame : ObservableObject
     [ObservableProperty] bool isSelected;
     [ObservableProperty] bool isCurrent;
 
-    public AnimationFrame(int index) => Index = index;
+    public AnimationFrame(int index)
+    {
+        Index = index;
+        Loc.LanguageChanged += (_, _) => OnPropertyChanged(nameof(Name));
+    }
 
     public int Index { get; }
     public string Label => (Index + 1).ToString();
