@@ -106,6 +106,7 @@ public partial class CanvasView : UserControl
         if (vm == null || Scroller.ViewportWidth <= 0)
         {
             fitPending = true;
+            defaultPending = false;
             return;
         }
         // An explicit fit cancels any pending default zoom, so the next resize keeps the fit.
