@@ -1,11 +1,3 @@
-using System.Windows;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
-using TitanPaint.App.Dialogs;
-using TitanPaint.App.Services;
-using TitanPaint.Core.Imaging;
-
 namespace TitanPaint.App.ViewModels;
 
 public enum ToolKind
