@@ -2,7 +2,7 @@ using System.Buffers.Binary;
 
 namespace TitanPaint.Core.Imaging;
 
-/// <summary>How the picture meets the canvas (m4).</summary>
+/// <summary>How the picture meets the canvas.</summary>
 public enum ImportScale
 {
     /// <summary>Proportional: the whole picture, bars around it if needed.</summary>
@@ -13,7 +13,7 @@ public enum ImportScale
     Stretch = 1,
 }
 
-/// <summary>What the import brings along (m4).</summary>
+/// <summary>What the import brings along.</summary>
 public enum ImportPalette
 {
     /// <summary>Map onto the new CPC palette only; the project keeps its own inks.</summary>
@@ -22,5 +22,5 @@ public enum ImportPalette
     Optimal,
 }
 
-/// <summary>The dither algorithm (m4).</summary>
+/// <summary>The dither algorithm.</summary>
 public enum ImportDither { None, FloydSteinberg, Ordered }
