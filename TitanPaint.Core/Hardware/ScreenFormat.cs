@@ -129,8 +129,8 @@ public sealed record ScreenFormat
         if ((uint)y >= Height) throw new ArgumentOutOfRangeException(nameof(y));
         // Each character position spans two bytes, so CharsPerLine also counts words per character
         // row.
-        var charAddress = StartAddress + (y / 8) * CharsPerLine + byteX / 2;
-        var line = y % 8;
+        var charAddress = StartAddress + (y / ScanlinesPerRow) * CharsPerLine + byteX / 2;
+        var line = y % ScanlinesPerRow;
         // Bits 12-13 choose the bank, the scanline within the row goes to bits 11-13 of the
         // offset, and the ten-bit word counter doubled plus the low byte bit gives the byte. The
         // standard start 0x3000 with (0,0) gives 0xC000.
