@@ -114,7 +114,7 @@ public sealed record ScreenFormat
     public int Height => CharRows * ScanlinesPerRow;
 
     /// <summary>Inks in the mode's palette.</summary>
-    public int InkCount => IsSprites ? SpriteSize : Mode.InkCount();
+    public int InkCount => IsSprites ? Palette.InkSlots : Mode.InkCount();
 
     /// <summary>Snapshot size of the screen memory in bytes.</summary>
     public int MemorySize => Layout == ScreenLayout.Overscan ? 0x8000 : 0x4000;
