@@ -44,6 +44,6 @@ public static class CpcCoordinates
         }
         // Each pixel spans PixelWidthUnits units across and two units down, so the top-left pixel
         // on 200 lines maps to (0, 398).
-        return (x * ScreenModeInfo.PixelWidthUnits(format.Mode), (format.Height - 1 - yFromTop) * 2);
+        return (x * ScreenModeInfo.PixelWidthUnits(format.Mode), (format.Height - 1 - yFromTop) * ScreenModeInfo.PixelHeightUnits);
     }
 }
