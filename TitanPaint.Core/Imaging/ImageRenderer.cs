@@ -9,7 +9,7 @@ public static class ImageRenderer
     {
         // The table always has 16 entries, whatever the mode, because every ink number 0-15 must
         // resolve.
-        var table = new int[16];
+        var table = new int[Palette.InkSlots];
         for (int i = 0; i < table.Length; i++)
         {
             table[i] = palette[i].GetDisplayRgb(profile).ToArgb();
