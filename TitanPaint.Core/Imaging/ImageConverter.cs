@@ -44,7 +44,7 @@ public static class ImageConverter
         // Aspect correction happens in output pixels: each output pixel is
         // the mode's pixel width in units wide and two units tall.
         double pixelW = ScreenModeInfo.PixelWidthUnits(format.Mode);
-        const double pixelH = 2;
+        const double pixelH = ScreenModeInfo.PixelHeightUnits;
         var buffer = new float[outW * outH * 3];
 
         if (scale == ImportScale.Actual)
