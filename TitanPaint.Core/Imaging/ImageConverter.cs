@@ -232,7 +232,7 @@ public static class ImageConverter
     private static List<HardwareColor> ChooseClassic((float r, float g, float b, int count)[] colours, int count)
     {
         // The 27 Classic hardware colours are candidates by colour number 0-26.
-        var all = Enumerable.Range(0, 27).Select(HardwareColor.Classic).ToArray();
+        var all = Enumerable.Range(0, HardwareColor.ClassicColorCount).Select(HardwareColor.Classic).ToArray();
         var rgb = all.Select(c => c.DisplayRgb).ToArray();
         var candidates = Enumerable.Range(0, all.Length).ToArray();
 
