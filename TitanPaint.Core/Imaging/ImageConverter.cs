@@ -97,18 +97,18 @@ public static class ImageConverter
                 int last = Math.Min(srcH - 1, Math.Max(first, (int)Math.Ceiling(v1) - 1));
 
                 double r = 0, g = 0, b = 0, sum = 0;
-                for (int sy2 = first; sy2 <= last; sy2++)
+                for (int srcY = first; srcY <= last; srcY++)
                 {
-                    double wy = Overlap(sy2, v0, v1);
-                    for (int sx2 = left; sx2 <= right; sx2++)
+                    double wy = Overlap(srcY, v0, v1);
+                    for (int srcX = left; srcX <= right; srcX++)
                     {
-                        double w = Overlap(sx2, u0, u1) * wy;
+                        double w = Overlap(srcX, u0, u1) * wy;
                         if (w <= 0)
                         {
                             continue;
                         }
 
-                        var (pr, pg, pb) = Rgb(argb[sy2 * srcW + sx2]);
+                        var (pr, pg, pb) = Rgb(argb[srcY * srcW + srcX]);
                         r += pr * w;
                         g += pg * w;
                         b += pb * w;
