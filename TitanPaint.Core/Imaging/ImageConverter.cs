@@ -400,13 +400,13 @@ public static class ImageConverter
 
     internal static IndexedImage Map(float[] rgb, ScreenFormat format, Palette palette, ImportDither dither)
     {
-        int w = format.Width, h = format.Height, ink = format.InkCount;
-        var colours = Enumerable.Range(0, ink).Select(i => palette[i].DisplayRgb).ToArray();
+        int w = format.Width, h = format.Height, inkCount = format.InkCount;
+        var colours = Enumerable.Range(0, inkCount).Select(i => palette[i].DisplayRgb).ToArray();
         int Near(float r, float g, float b)
         {
             int best = 0;
             float bestD = float.MaxValue;
-            for (int i = 0; i < ink; i++)
+            for (int i = 0; i < inkCount; i++)
             {
                 float d = Distance(r, g, b, colours[i].R, colours[i].G, colours[i].B);
                 if (d < bestD)
@@ -418,7 +418,7 @@ public static class ImageConverter
             return best;
         }
 
-        var image = new IndexedImage(w, h, ink);
+        var image = new IndexedImage(w, h, inkCount);
         // Error diffusion writes into this copy, so the caller's buffer stays unchanged.
         var work = (float[])rgb.Clone();
         // Ordered dither strength per machine.
