@@ -80,17 +80,17 @@ public sealed class Project
 
         // An identity map when nothing moves, so callers can apply the result without checking.
         if (from == to)
-            return Enumerable.Range(0, 16).Select(i => (byte)i).ToArray();
+            return Enumerable.Range(0, Palette.InkSlots).Select(i => (byte)i).ToArray();
 
         // Build an ordering and read the map out of it, so the palette and the pixel
         // remap cannot drift apart.
-        List<int> order = Enumerable.Range(0, 16).ToList();
+        List<int> order = Enumerable.Range(0, Palette.InkSlots).ToList();
         // Taking the ink out and inserting it at the target shifts the inks in between by one.
         // Example: moving 2 to 5 gives the order 0,1,3,4,5,2,6..., so map[2]=5 and map[3]=2.
         order.RemoveAt(from);
         order.Insert(to, from);
 
-        var map = new byte[16];
+        var map = new byte[Palette.InkSlots];
         for (int visual = 0; visual < order.Count; visual++)
             map[order[visual]] = (byte)visual;
 
