@@ -197,7 +197,7 @@ public sealed class ProjectHistory
             for (int i = 0; i < pens.Count; i++)
             {
                 // Only pen numbers below 16 are inks that move; larger ones are left as they are.
-                if (pens[i].Item1 < 16)
+                if (pens[i].Item1 < Palette.InkSlots)
                     pens[i] = (map[pens[i].Item1], pens[i].Item2, pens[i].Item3);
             }
             RenumberPixels(pixelsBefore, map);
