@@ -76,7 +76,7 @@ public sealed class BitmapFont
     {
         // Covers 32 to 126, the 95 printable ASCII characters; index 95 of the font is never
         // reached by Map.
-        if ((uint)(c - 32) <= 94) return c;
+        if ((uint)(c - FirstChar) <= 94) return c;
         switch (c)
         {
             case '‘' or '’': return '\'';
@@ -95,7 +95,7 @@ public sealed class BitmapFont
         for (int i = 0; i < canon.Length; i++)
         {
             var part = canon[i];
-            if ((uint)(part - 32) <= 94 && System.Globalization.CharUnicodeInfo.GetUnicodeCategory(part) != System.Globalization.UnicodeCategory.NonSpacingMark) return part;
+            if ((uint)(part - FirstChar) <= 94 && System.Globalization.CharUnicodeInfo.GetUnicodeCategory(part) != System.Globalization.UnicodeCategory.NonSpacingMark) return part;
         }
         return ' ';
     }
