@@ -44,7 +44,7 @@ public static class ImageConverter
         // Aspect correction happens in output pixels: each output pixel is
         // the mode's pixel width in units wide and two units tall.
         double pixelW = ScreenModeInfo.PixelWidthUnits(format.Mode);
-        const double pixelH = 2;
+        const double pixelH = ScreenModeInfo.PixelHeightUnits;
         var buffer = new float[outW * outH * 3];
 
         if (scale == ImportScale.Actual)
@@ -97,18 +97,18 @@ public static class ImageConverter
                 int last = Math.Min(srcH - 1, Math.Max(first, (int)Math.Ceiling(v1) - 1));
 
                 double r = 0, g = 0, b = 0, sum = 0;
-                for (int sy2 = first; sy2 <= last; sy2++)
+                for (int srcY = first; srcY <= last; srcY++)
                 {
-                    double wy = Overlap(sy2, v0, v1);
-                    for (int sx2 = left; sx2 <= right; sx2++)
+                    double wy = Overlap(srcY, v0, v1);
+                    for (int srcX = left; srcX <= right; srcX++)
                     {
-                        double w = Overlap(sx2, u0, u1) * wy;
+                        double w = Overlap(srcX, u0, u1) * wy;
                         if (w <= 0)
                         {
                             continue;
                         }
 
-                        var (pr, pg, pb) = Rgb(argb[sy2 * srcW + sx2]);
+                        var (pr, pg, pb) = Rgb(argb[srcY * srcW + srcX]);
                         r += pr * w;
                         g += pg * w;
                         b += pb * w;
@@ -232,7 +232,7 @@ public static class ImageConverter
     private static List<HardwareColor> ChooseClassic((float r, float g, float b, int count)[] colours, int count)
     {
         // The 27 Classic hardware colours are candidates by colour number 0-26.
-        var all = Enumerable.Range(0, 27).Select(HardwareColor.Classic).ToArray();
+        var all = Enumerable.Range(0, HardwareColor.ClassicColorCount).Select(HardwareColor.Classic).ToArray();
         var rgb = all.Select(c => c.DisplayRgb).ToArray();
         var candidates = Enumerable.Range(0, all.Length).ToArray();
 
@@ -400,13 +400,13 @@ public static class ImageConverter
 
     internal static IndexedImage Map(float[] rgb, ScreenFormat format, Palette palette, ImportDither dither)
     {
-        int w = format.Width, h = format.Height, ink = format.InkCount;
-        var colours = Enumerable.Range(0, ink).Select(i => palette[i].DisplayRgb).ToArray();
+        int w = format.Width, h = format.Height, inkCount = format.InkCount;
+        var colours = Enumerable.Range(0, inkCount).Select(i => palette[i].DisplayRgb).ToArray();
         int Near(float r, float g, float b)
         {
             int best = 0;
             float bestD = float.MaxValue;
-            for (int i = 0; i < ink; i++)
+            for (int i = 0; i < inkCount; i++)
             {
                 float d = Distance(r, g, b, colours[i].R, colours[i].G, colours[i].B);
                 if (d < bestD)
@@ -418,7 +418,7 @@ public static class ImageConverter
             return best;
         }
 
-        var image = new IndexedImage(w, h, ink);
+        var image = new IndexedImage(w, h, inkCount);
         // Error diffusion writes into this copy, so the caller's buffer stays unchanged.
         var work = (float[])rgb.Clone();
         // Ordered dither strength per machine.
