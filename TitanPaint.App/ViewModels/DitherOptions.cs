@@ -43,7 +43,7 @@ public sealed partial class DitherOptions : ObservableObject
     /// <summary>
     /// Result is always 0..3, also for negatives: -1 gives ((-1)+4)%4 = 3.
     /// </summary>
-    static int Wrap(int value) => ((value % 4) + 3 + 1) % 4;
+    static int Wrap(int value) => ((value % 4) + 4) % 4;
 
     partial void OnPatternIndexChanged(int value)
     {
