@@ -3,6 +3,7 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TitanPaint.App.Services;
+using TitanPaint.Core.Projects;
 
 namespace TitanPaint.App.ViewModels;
 
@@ -25,7 +26,7 @@ public sealed partial class AnimationViewModel : ObservableObject
     public AnimationViewModel(MainViewModel main)
     {
         this.main = main;
-        Frames = new ObservableCollection<AnimationFrame>(Enumerable.Range(0, 8).Select(i => new AnimationFrame(i)));
+        Frames = new ObservableCollection<AnimationFrame>(Enumerable.Range(0, Project.PageCount).Select(i => new AnimationFrame(i)));
         foreach (AnimationFrame frame in Frames)
             frame.PropertyChanged += (_, e) =>
             {

@@ -59,7 +59,7 @@ public sealed partial class MainViewModel
     public void ClickPage(int page, bool control, bool shift)
     {
         // The unsigned cast rejects negatives and pages past 7 together.
-        if ((uint)page >= 8)
+        if ((uint)page >= Project.PageCount)
         {
             return;
         }
@@ -97,7 +97,7 @@ public sealed partial class MainViewModel
         }
 
         CancelStroke();
-        for (var p = 0; p < 8; p++)
+        for (var p = 0; p < Project.PageCount; p++)
         {
             selectedPages.Add(p);
         }

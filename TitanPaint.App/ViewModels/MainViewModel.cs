@@ -275,7 +275,7 @@ public sealed partial class MainViewModel : ObservableObject
         IsModified = true;
         Raise(ChangeKind.Palette);
         // A palette change recolours every page, so all 8 are redrawn, not just the active one.
-        for (var page = 0; page < 8; page++)
+        for (var page = 0; page < Project.PageCount; page++)
         {
             Raise(ChangeKind.PageContent, page);
         }
@@ -290,7 +290,7 @@ public sealed partial class MainViewModel : ObservableObject
         var index = Convert.ToInt32(page, CultureInfo.InvariantCulture);
         // The unsigned cast turns a negative index into a huge one, so a single compare rejects
         // both ends of 0 to 7.
-        if (index == ActivePage || (uint)index >= 8)
+        if (index == ActivePage || (uint)index >= Project.PageCount)
         {
             return;
         }
@@ -444,7 +444,7 @@ public sealed partial class MainViewModel : ObservableObject
         FollowRenumbering(map);
         IsModified = true;
         Raise(ChangeKind.Palette);
-        for (var page = 0; page < 8; page++)
+        for (var page = 0; page < Project.PageCount; page++)
         {
             Raise(ChangeKind.PageContent, page);
         }
@@ -537,7 +537,7 @@ public sealed partial class MainViewModel : ObservableObject
         Raise(ChangeKind.Palette);
         // Palette and page edits are not told apart here, so every page and the palette are
         // redrawn.
-        for (var page = 0; page < 8; page++)
+        for (var page = 0; page < Project.PageCount; page++)
         {
             Raise(ChangeKind.PageContent, page);
         }
@@ -640,7 +640,7 @@ public sealed partial class MainViewModel : ObservableObject
         var page = Convert.ToInt32(target, CultureInfo.InvariantCulture);
         // Copying onto itself or to a page outside 0 to 7 is ignored.
         if (page == ActivePage
-            || (uint)page >= 8)
+            || (uint)page >= Project.PageCount)
         {
             return;
         }
@@ -658,7 +658,7 @@ public sealed partial class MainViewModel : ObservableObject
         AbandonRetouch();
         CancelStroke();
         // Each page is its own undo step, and pages that already matched record nothing.
-        for (var page = 0; page < 8; page++)
+        for (var page = 0; page < Project.PageCount; page++)
         {
             if (page == ActivePage)
             {
