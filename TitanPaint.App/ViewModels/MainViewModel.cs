@@ -264,7 +264,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         var edits = new List<(int Pen, HardwareColor Before, HardwareColor After)>();
         // Pens 0 to 16, which is 17 entries, all copied whatever the mode's ink count.
-        for (var pen = 0; pen <= 16; pen++)
+        for (var pen = 0; pen <= Palette.BorderPen; pen++)
         {
             edits.Add((pen, Palette[pen], palette[pen]));
             Palette[pen] = palette[pen];
@@ -407,7 +407,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         var edits = new List<(int Pen, HardwareColor Before, HardwareColor After)>();
-        for (var pen = 0; pen <= 16; pen++)
+        for (var pen = 0; pen <= Palette.BorderPen; pen++)
         {
             edits.Add((pen, Palette[pen], palette[pen]));
             Palette[pen] = palette[pen];
