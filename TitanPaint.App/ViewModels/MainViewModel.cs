@@ -221,7 +221,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (project.Format.IsSprites)
         {
             // Sprites are drawn on a 16×16 grid.
-            Grid.SetCell(16, 16);
+            Grid.SetCell(ScreenFormat.SpriteSize, ScreenFormat.SpriteSize);
         }
         RefreshTexts();
         // The null check covers the constructor, which calls this path before Animation is set.
