@@ -603,8 +603,8 @@ public sealed partial class MainViewModel
     public void SetRetouchBrushSize(ToolKind kind, int width, int height)
     {
         // Sizes are kept between 1 and 20 pixels.
-        width = Math.Clamp(width, 1, 20);
-        height = Math.Clamp(height, 1, 20);
+        width = Math.Clamp(width, 1, Retouch.MaxBrushSize);
+        height = Math.Clamp(height, 1, Retouch.MaxBrushSize);
         var (oldWidth, oldHeight) = RetouchBrushSize(kind);
         if (oldWidth == width && oldHeight == height)
         {
