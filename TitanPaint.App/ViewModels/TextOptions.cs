@@ -35,7 +35,7 @@ public sealed partial class TextOptions : ObservableObject
         source = settings.TextSource == "System" ? TextSource.System : TextSource.Internal;
         systemFontName = settings.TextSystemFont.Length > 0 ? settings.TextSystemFont : "Arial";
         // A stored size of 2 becomes MinSize.
-        systemSize = Math.Clamp(settings.TextSystemSize, SystemFontLibrary.MinSize, 200);
+        systemSize = Math.Clamp(settings.TextSystemSize, SystemFontLibrary.MinSize, SystemFontLibrary.MaxSize);
     }
 
     [ObservableProperty] private string content = ""; //< The text.
