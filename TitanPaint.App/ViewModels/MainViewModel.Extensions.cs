@@ -736,7 +736,7 @@ public sealed partial class MainViewModel
 
         // Grips of 7 screen pixels square, width taken in screen units.
         var gripW = Math.Max(1, (int)Math.Round(7 / (Scale * ScreenModeInfo.PixelWidthUnits(Format.Mode))));
-        var gripH = Math.Max(1, (int)Math.Round(7 / (Scale * 2.0)));
+        var gripH = Math.Max(1, (int)Math.Round(7 / (Scale * ScreenModeInfo.PixelHeightUnits)));
         var left = Math.Abs(x - x0) <= gripW;
         var right = Math.Abs(x - x1) <= gripW;
         var top = Math.Abs(y - y0) <= gripH;

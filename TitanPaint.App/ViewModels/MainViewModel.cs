@@ -1137,7 +1137,7 @@ public sealed partial class MainViewModel : ObservableObject
                     rotationAngle = angle;
                     // Rotated with the mode's pixel width and a row height of 2, so the brush
                     // turns as seen on screen.
-                    brush = rotationSource!.Rotate(angle, ScreenModeInfo.PixelWidthUnits(Format.Mode), 2);
+                    brush = rotationSource!.Rotate(angle, ScreenModeInfo.PixelWidthUnits(Format.Mode), ScreenModeInfo.PixelHeightUnits);
                 }
                 ShowBrushAt(brush!, anchorX, anchorY);
                 break;
