@@ -59,7 +59,7 @@ public sealed partial class MainViewModel
     public void ClickPage(int page, bool control, bool shift)
     {
         // The unsigned cast rejects negatives and pages past 7 together.
-        if ((uint)page >= 8)
+        if ((uint)page >= Project.PageCount)
         {
             return;
         }
@@ -97,7 +97,7 @@ public sealed partial class MainViewModel
         }
 
         CancelStroke();
-        for (var p = 0; p < 8; p++)
+        for (var p = 0; p < Project.PageCount; p++)
         {
             selectedPages.Add(p);
         }
@@ -603,8 +603,8 @@ public sealed partial class MainViewModel
     public void SetRetouchBrushSize(ToolKind kind, int width, int height)
     {
         // Sizes are kept between 1 and 20 pixels.
-        width = Math.Clamp(width, 1, 20);
-        height = Math.Clamp(height, 1, 20);
+        width = Math.Clamp(width, 1, Retouch.MaxBrushSize);
+        height = Math.Clamp(height, 1, Retouch.MaxBrushSize);
         var (oldWidth, oldHeight) = RetouchBrushSize(kind);
         if (oldWidth == width && oldHeight == height)
         {
@@ -736,7 +736,7 @@ public sealed partial class MainViewModel
 
         // Grips of 7 screen pixels square, width taken in screen units.
         var gripW = Math.Max(1, (int)Math.Round(7 / (Scale * ScreenModeInfo.PixelWidthUnits(Format.Mode))));
-        var gripH = Math.Max(1, (int)Math.Round(7 / (Scale * 2.0)));
+        var gripH = Math.Max(1, (int)Math.Round(7 / (Scale * ScreenModeInfo.PixelHeightUnits)));
         var left = Math.Abs(x - x0) <= gripW;
         var right = Math.Abs(x - x1) <= gripW;
         var top = Math.Abs(y - y0) <= gripH;
