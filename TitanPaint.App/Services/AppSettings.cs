@@ -7,7 +7,7 @@ namespace TitanPaint.App.Services;
 /// Preferences that survive a restart, kept as a JSON file in the user's application data folder.
 public sealed class AppSettings
 {
-    /// Whether rendering is monitored.
+    /// Whether colours are shown as monitor RGB rather than as the hardware shows them.
     public bool MonitorRendering { get; set; }
 
     /// <summary>
