@@ -2,7 +2,6 @@ using System.Windows.Input;
 using TitanPaint.App.Services;
 using TitanPaint.App.Views;
 using TitanPaint.Core.Hardware;
-using WpfApp = System.Windows.Application;
 using WpfButton = System.Windows.Controls.Button;
 using WpfOrientation = System.Windows.Controls.Orientation;
 using WpfRadialGradientBrush = System.Windows.Media.RadialGradientBrush;
