@@ -8,7 +8,6 @@ using WpfApp = System.Windows.Application;
 using WpfButton = System.Windows.Controls.Button;
 using WpfOrientation = System.Windows.Controls.Orientation;
 using WpfStackPanel = System.Windows.Controls.StackPanel;
-using WpfSwitch = System.Windows.Controls.CheckBox;
 using WpfTextBlock = System.Windows.Controls.TextBlock;
 
 namespace TitanPaint.App.Dialogs;
@@ -49,15 +48,15 @@ public sealed class RetouchWindow : DialogBase
     private Slider thicknessY = null!;
     private RadioButton outside = null!;
     private RadioButton inside = null!;
-    private WpfSwitch squareCorners = null!;
-    private WpfSwitch rightInkBackground = null!;
+    private CheckBox squareCorners = null!;
+    private CheckBox rightInkBackground = null!;
     private Border inkSwatch = null!;
-    private WpfSwitch corners = null!;
-    private WpfSwitch bumps = null!;
-    private WpfSwitch isolated = null!;
+    private CheckBox corners = null!;
+    private CheckBox bumps = null!;
+    private CheckBox isolated = null!;
     private Slider passes = null!;
     private Slider groupSize = null!;
-    private WpfSwitch diagonals = null!;
+    private CheckBox diagonals = null!;
 
     public RetouchWindow(System.Windows.Window owner, MainViewModel vm, RetouchKind kind)
         : base(owner, Loc.Get("Retouch." + kind).TrimEnd('…'))
@@ -354,9 +353,9 @@ public sealed class RetouchWindow : DialogBase
         return slider;
     }
 
-    private WpfSwitch Check(string key, bool value)
+    private CheckBox Check(string key, bool value)
     {
-        WpfSwitch box = new()
+        CheckBox box = new()
         {
             Content = Loc.Get(key),
             IsChecked = value,
