@@ -4,11 +4,6 @@ using TitanPaint.App.Services;
 using TitanPaint.App.ViewModels;
 using TitanPaint.Core.Imaging;
 using TitanPaint.Core.Tools;
-using WpfApp = System.Windows.Application;
-using WpfButton = System.Windows.Controls.Button;
-using WpfOrientation = System.Windows.Controls.Orientation;
-using WpfStackPanel = System.Windows.Controls.StackPanel;
-using WpfTextBlock = System.Windows.Controls.TextBlock;
 
 namespace TitanPaint.App.Dialogs;
 
@@ -28,7 +23,7 @@ public sealed class RetouchWindow : DialogBase
     private readonly RetouchKind kind;
     private readonly RadioButton whole;
     private readonly RadioButton zone;
-    private readonly WpfTextBlock summary = new()
+    private readonly TextBlock summary = new()
     {
         TextWrapping = System.Windows.TextWrapping.Wrap,
         MaxWidth = 430,
@@ -68,7 +63,7 @@ public sealed class RetouchWindow : DialogBase
         Body.Children.Add(Hint(Loc.Get($"Retouch.{kind}.Intro"), 14));
 
         Body.Children.Add(Section("Retouch.Zone"));
-        WpfStackPanel choice = new() { Orientation = WpfOrientation.Horizontal, Margin = new(0, 0, 0, 14) };
+        StackPanel choice = new() { Orientation = Orientation.Horizontal, Margin = new(0, 0, 0, 14) };
         whole = Card("Retouch.Whole", Loc.Get(
             kind == RetouchKind.CleanUp ? "Retouch.WholeDetailDetect" : "Retouch.WholeDetail"));
         zone = Card("Retouch.ZoneChosen", Loc.Get("Retouch.ZoneDetail"));
@@ -97,7 +92,7 @@ public sealed class RetouchWindow : DialogBase
         });
 
         AddButton(Loc.Get("Common.Cancel")).Click += (_, _) => Close();
-        WpfButton go = AddButton(Loc.Get("Retouch.Apply"), true, true);
+        Button go = AddButton(Loc.Get("Retouch.Apply"), true, true);
         go.Click += (_, _) => { applied = true; vm.ApplyRetouch(); Close(); };
 
         // The run begins before the handlers are attached and before Loaded, so the first Update
@@ -170,7 +165,7 @@ public sealed class RetouchWindow : DialogBase
     {
         Body.Children.Add(Section("Retouch.Outline.Settings"));
 
-        WpfStackPanel ink = new() { Orientation = WpfOrientation.Horizontal, Margin = new(0, 0, 0, 10) };
+        StackPanel ink = new() { Orientation = Orientation.Horizontal, Margin = new(0, 0, 0, 10) };
         inkSwatch = new Border
         {
             Width = 26,
@@ -181,7 +176,7 @@ public sealed class RetouchWindow : DialogBase
         };
         inkSwatch.SetResourceReference(Border.BorderBrushProperty, "Brush.LineStrong");
         ink.Children.Add(inkSwatch);
-        ink.Children.Add(new WpfTextBlock
+        ink.Children.Add(new TextBlock
         {
             Text = Loc.Get("Retouch.Outline.Ink"),
             VerticalAlignment = VerticalAlignment.Center
@@ -192,7 +187,7 @@ public sealed class RetouchWindow : DialogBase
         thicknessX = SliderRow("Retouch.Outline.WidthX", 0, 20, 1, " px");
         thicknessY = SliderRow("Retouch.Outline.WidthY", 0, 20, 1, " px");
 
-        WpfStackPanel side = new() { Orientation = WpfOrientation.Horizontal, Margin = new(0, 4, 0, 8) };
+        StackPanel side = new() { Orientation = Orientation.Horizontal, Margin = new(0, 4, 0, 8) };
         outside = new RadioButton { Content = Loc.Get("Retouch.Outline.Outside"), GroupName = "OutlineSide", IsChecked = true, Margin = new(0, 0, 22, 0) };
         inside = new RadioButton { Content = Loc.Get("Retouch.Outline.Inside"), GroupName = "OutlineSide" };
         outside.SetResourceReference(Control.ForegroundProperty, "Brush.Text");
@@ -312,7 +307,7 @@ public sealed class RetouchWindow : DialogBase
         row.ColumnDefinitions.Add(new() { Width = new(170) });
         row.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
         row.ColumnDefinitions.Add(new() { Width = new(48) });
-        WpfTextBlock label = new()
+        TextBlock label = new()
         {
             Text = Loc.Get(labelKey),
             VerticalAlignment = VerticalAlignment.Center
@@ -330,7 +325,7 @@ public sealed class RetouchWindow : DialogBase
             VerticalAlignment = VerticalAlignment.Center
         };
         // The box reads the value back as it moves, so the steps stay visible.
-        WpfTextBlock shown = new()
+        TextBlock shown = new()
         {
             Text = value + unit,
             FontWeight = System.Windows.FontWeights.SemiBold,
@@ -368,7 +363,7 @@ public sealed class RetouchWindow : DialogBase
         return box;
     }
 
-    private WpfTextBlock Hint(string text, double bottom) => new()
+    private TextBlock Hint(string text, double bottom) => new()
     {
         Text = text,
         TextWrapping = System.Windows.TextWrapping.Wrap,
@@ -382,23 +377,23 @@ public sealed class RetouchWindow : DialogBase
     /// <summary>
     /// Static, so the style is looked up on the application rather than this window's resources.
     /// </summary>
-    private static WpfTextBlock Section(string key) => new()
+    private static TextBlock Section(string key) => new()
     {
         Text = Loc.Get(key),
-        Style = (Style)WpfApp.Current.FindResource("Text.Section"),
+        Style = (Style)Application.Current.FindResource("Text.Section"),
         Margin = new(0, 0, 0, 6)
     };
 
     private RadioButton Card(string titleKey, string detail)
     {
-        WpfStackPanel panel = new();
-        panel.Children.Add(new WpfTextBlock
+        StackPanel panel = new();
+        panel.Children.Add(new TextBlock
         {
             Text = Loc.Get(titleKey),
             FontWeight = System.Windows.FontWeights.SemiBold,
             FontSize = 13
         });
-        panel.Children.Add(new WpfTextBlock
+        panel.Children.Add(new TextBlock
         {
             Text = detail,
             FontSize = 11.5,
