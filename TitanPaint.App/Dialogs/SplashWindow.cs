@@ -2,12 +2,6 @@ using System.Windows.Input;
 using TitanPaint.App.Services;
 using TitanPaint.App.Views;
 using TitanPaint.Core.Hardware;
-using WpfButton = System.Windows.Controls.Button;
-using WpfOrientation = System.Windows.Controls.Orientation;
-using WpfRadialGradientBrush = System.Windows.Media.RadialGradientBrush;
-using WpfStackPanel = System.Windows.Controls.StackPanel;
-using WpfTextBlock = System.Windows.Controls.TextBlock;
-using WpfWindow = System.Windows.Window;
 
 namespace TitanPaint.App.Dialogs;
 
@@ -15,7 +9,7 @@ namespace TitanPaint.App.Dialogs;
 /// The screen the application opens on: the logo, then the choice of machine and screen format
 /// before starting.
 /// </summary>
-public sealed class SplashWindow : WpfWindow
+public sealed class SplashWindow : Window
 {
     private readonly FormatPicker picker;
 
@@ -37,7 +31,7 @@ public sealed class SplashWindow : WpfWindow
             CornerRadius = new(12, 12, 0, 0),
             Padding = new(40, 34, 40, 22),
             // Sitting behind the logo so it reads as the title screen rather than one more window.
-            Background = new WpfRadialGradientBrush(
+            Background = new System.Windows.Media.RadialGradientBrush(
                 System.Windows.Media.Color.FromRgb(0x3A, 0x22, 0x66),
                 System.Windows.Media.Color.FromRgb(0x16, 0x0F, 0x2A))
             {
@@ -58,7 +52,7 @@ public sealed class SplashWindow : WpfWindow
             }
         };
 
-        WpfTextBlock tagline = new()
+        TextBlock tagline = new()
         {
             Text = Loc.Get("About.Tagline"),
             HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
@@ -72,7 +66,7 @@ public sealed class SplashWindow : WpfWindow
             HorizontalAlignment = System.Windows.HorizontalAlignment.Center
         };
 
-        WpfButton start = new()
+        Button start = new()
         {
             Content = Loc.Get("Splash.Start"),
             Style = (Style)FindResource("Btn.Accent"),
@@ -86,7 +80,7 @@ public sealed class SplashWindow : WpfWindow
         start.Click += (_, _) => DialogResult = true;
         // IsCancel makes Escape behave like this button, so closing by keyboard also returns
         // false.
-        WpfButton quit = new()
+        Button quit = new()
         {
             Content = Loc.Get("Menu.File.Quit"),
             IsCancel = true,
@@ -95,9 +89,9 @@ public sealed class SplashWindow : WpfWindow
         };
         quit.Click += (_, _) => DialogResult = false;
 
-        WpfStackPanel buttons = new()
+        StackPanel buttons = new()
         {
-            Orientation = WpfOrientation.Horizontal,
+            Orientation = Orientation.Horizontal,
             HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
             Margin = new(0, 20, 0, 0)
         };
@@ -110,7 +104,7 @@ public sealed class SplashWindow : WpfWindow
             CornerRadius = new(0, 0, 12, 12),
             Padding = new(0, 11, 0, 12),
             Margin = new(0, 22, 0, 0),
-            Child = new WpfTextBlock
+            Child = new TextBlock
             {
                 Text = "2026 - TITAN (QuameZa)",
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
@@ -119,7 +113,7 @@ public sealed class SplashWindow : WpfWindow
             }
         };
 
-        WpfStackPanel column = new();
+        StackPanel column = new();
         column.Children.Add(panel);
         column.Children.Add(tagline);
         column.Children.Add(picker);
