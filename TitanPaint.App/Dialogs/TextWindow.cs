@@ -78,12 +78,12 @@ public sealed class TextWindow : DialogBase
             vm.Text.UseSystem(vm.Text.SystemFontName);
         };
         systemSize.IsEditable = true;
-        systemSize.ToolTip = Loc.Format("Text.SizeTyped", 4, 200);
+        systemSize.ToolTip = Loc.Format("Text.SizeTyped", SystemFontLibrary.MinSize, SystemFontLibrary.MaxSize);
         systemSize.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler((_, _) =>
         {
             // Fires on every keystroke in the editable box, so partial input such as "1" on the
             // way to "12" is applied immediately.
-            if (syncing || !int.TryParse(systemSize.Text.Trim(), out int size) || size is < 4 or > 200) return;
+            if (syncing || !int.TryParse(systemSize.Text.Trim(), out int size) || size is < SystemFontLibrary.MinSize or > SystemFontLibrary.MaxSize) return;
             // Typed sizes outside 4 to 200, or text that is not an integer, are ignored while
             // typing; leaving the box then calls Sync, which rewrites the text to the last
             // accepted size.
@@ -217,8 +217,8 @@ public sealed class TextWindow : DialogBase
             systemSize.SelectedItem = SystemFontLibrary.Sizes.Contains(vm.Text.SystemSize) ? vm.Text.SystemSize : null;
             systemSize.Text = vm.Text.SystemSize.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
-        sizeMinus.IsEnabled = vm.Text.SystemSize > 4;
-        sizePlus.IsEnabled = vm.Text.SystemSize < 200;
+        sizeMinus.IsEnabled = vm.Text.SystemSize > SystemFontLibrary.MinSize;
+        sizePlus.IsEnabled = vm.Text.SystemSize < SystemFontLibrary.MaxSize;
         Brush accent = (Brush)FindResource("Brush.AccentBright");
         Brush muted = (Brush)FindResource("Brush.TextMuted");
         internalTitle.Foreground = system ? muted : accent;
@@ -287,7 +287,7 @@ public sealed class TextWindow : DialogBase
         {
             // Clamped to the same 4 to 200 range that the typed entry and the Sync enable rules
             // use.
-            int next = Math.Clamp(vm.Text.SystemSize + (plus ? 1 : -1), 4, 200);
+            int next = Math.Clamp(vm.Text.SystemSize + (plus ? 1 : -1), SystemFontLibrary.MinSize, SystemFontLibrary.MaxSize);
             vm.Text.SystemSize = next;
             vm.Text.UseSystem(vm.Text.SystemFontName);
             // With the box focused Sync skips its text, so the new value is written here instead;
