@@ -48,7 +48,7 @@ public sealed class ColorPickerDialog : DialogBase
 
         var grid = new System.Windows.Controls.Primitives.UniformGrid { Columns = 9, Rows = 3 };
         // 27 swatches in a 9×3 grid, indexed 0–26, with the index printed on each.
-        for (int i = 0; i < 27; i++)
+        for (int i = 0; i < HardwareColor.ClassicColorCount; i++)
         {
             var color = HardwareColor.Classic(i);
             var cell = new Grid

@@ -269,7 +269,7 @@ public sealed class ImportDialog : DialogBase
         Rgb24 border = resultPalette.Border.DisplayRgb;
         previewFrame.Background = new SolidColorBrush(Color.FromRgb(border.R, border.G, border.B));
         // The classic CPC has 27 selectable inks; the other machine kind is given 4096.
-        int inkLimit = resultPalette.Machine == MachineKind.Classic ? 27 : 4096;
+        int inkLimit = resultPalette.Machine == MachineKind.Classic ? HardwareColor.ClassicColorCount : 4096;
         info.Text = Options.Palette == ImportPalette.Optimal
             ? Loc.Format("Import.OptimalInfo", format.InkCount, inkLimit)
             : Loc.Format("Import.KeepInfo", format.InkCount);
