@@ -141,7 +141,7 @@ public sealed class DitherWindow : DialogBase
         double pix = 6;
         // One tile pixel is 6 units high and 6 × PixelWidthUnits / 2 wide; for example 4 width
         // units give 12 × 6, so wide-pixel modes draw wider cells.
-        double logicalWidth = pix * ScreenModeInfo.PixelWidthUnits(vm.Format.Mode) / 2, logicalHeight = pix;
+        double logicalWidth = pix * ScreenModeInfo.PixelWidthUnits(vm.Format.Mode) / ScreenModeInfo.PixelHeightUnits, logicalHeight = pix;
         // Cell counts are rounded up so the preview always covers the whole 48-unit tile; with 12
         // × 6 cells that is 4 across and 8 down.
         int kx = (int)Math.Ceiling(Tile / logicalWidth), ky = (int)Math.Ceiling(Tile / logicalHeight);

@@ -56,7 +56,7 @@ public sealed class ImportDialog : DialogBase
         });
 
         // Preview sized as the displayed screen, framed by the border.
-        double latticeAspect = (double)(format.Height * 2) / (format.Width * ScreenModeInfo.PixelWidthUnits(format.Mode));
+        double latticeAspect = (double)(format.Height * ScreenModeInfo.PixelHeightUnits) / (format.Width * ScreenModeInfo.PixelWidthUnits(format.Mode));
         RenderOptions.SetBitmapScalingMode(preview, BitmapScalingMode.NearestNeighbor);
         preview.Width = PreviewWidth;
         preview.Height = Math.Round(PreviewWidth * latticeAspect);
