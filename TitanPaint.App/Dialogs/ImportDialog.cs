@@ -228,7 +228,7 @@ public sealed class ImportDialog : DialogBase
     private static Slider AdjustSlider() => new()
     {
         Style = (Style)System.Windows.Application.Current.FindResource("LevelSlider"),
-        Minimum = -100, Maximum = 100, Value = 0,
+        Minimum = ImageAdjust.Min, Maximum = ImageAdjust.Max, Value = 0,
         SmallChange = 1, LargeChange = 10, TickFrequency = 1,
     };
 
