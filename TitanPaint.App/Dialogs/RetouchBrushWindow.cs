@@ -155,7 +155,7 @@ public sealed class RetouchBrushWindow : DialogBase
         {
             Style = (Style)FindResource("LevelSlider"),
             Minimum = 1,
-            Maximum = 20,
+            Maximum = Core.Tools.Retouch.MaxBrushSize,
             SmallChange = 1,
             LargeChange = 1,
             TickFrequency = 1,
