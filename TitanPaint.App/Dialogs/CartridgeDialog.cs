@@ -7,6 +7,7 @@ using System.Windows.Media;
 using TitanPaint.App.Services;
 using TitanPaint.Core.Codecs;
 using TitanPaint.Core.Hardware;
+using TitanPaint.Core.Projects;
 
 namespace TitanPaint.App.Dialogs;
 
@@ -20,7 +21,7 @@ public sealed class CartridgeDialog : DialogBase
 {
     private readonly RadioButton shown;
     private readonly RadioButton slideShow;
-    private readonly CheckBox[] pageBoxes = new CheckBox[8];
+    private readonly CheckBox[] pageBoxes = new CheckBox[Project.PageCount];
     private readonly TextBlock summary = new() { TextWrapping = TextWrapping.Wrap, MaxWidth = 470, LineHeight = 20 };
     private readonly Button create;
     private readonly int activePage;
@@ -66,7 +67,7 @@ public sealed class CartridgeDialog : DialogBase
 
     /// <summary>The pages to put on the image, in order.</summary>
     public IReadOnlyList<int> Pages => slideShow.IsChecked == true
-        ? Enumerable.Range(0, 8).Where(p => pageBoxes[p].IsChecked == true).ToList()
+        ? Enumerable.Range(0, Project.PageCount).Where(p => pageBoxes[p].IsChecked == true).ToList()
         : [activePage];
 
     private void Update()
@@ -111,9 +112,9 @@ public sealed class CartridgeDialog : DialogBase
 
         // Default to every page that has something on it; if every page is blank,
         // default to the active page alone.
-        bool anyContent = Enumerable.Range(0, 8).Any(p => !isBlank(p));
+        bool anyContent = Enumerable.Range(0, Project.PageCount).Any(p => !isBlank(p));
 
-        for (int p = 0; p < 8; p++)
+        for (int p = 0; p < Project.PageCount; p++)
         {
             bool blank = isBlank(p);
             var text = new TextBlock();

@@ -7,6 +7,7 @@ using System.Windows.Media;
 using TitanPaint.App.Services;
 using TitanPaint.Core.Codecs;
 using TitanPaint.Core.Hardware;
+using TitanPaint.Core.Projects;
 
 namespace TitanPaint.App.Dialogs;
 
@@ -21,7 +22,7 @@ public sealed class DiscDialog : DialogBase
 {
     private readonly RadioButton shown;
     private readonly RadioButton slideShow;
-    private readonly CheckBox[] pageBoxes = new CheckBox[8];
+    private readonly CheckBox[] pageBoxes = new CheckBox[Project.PageCount];
     private readonly TextBox name;
     private readonly CheckBox palette;
     private readonly CheckBox packed;
@@ -39,7 +40,7 @@ public sealed class DiscDialog : DialogBase
         this.format = format;
         this.machine = machine;
         // Each size packs the page once; the pages don't change while the dialog is open.
-        var sizes = new int?[8];
+        var sizes = new int?[Project.PageCount];
         this.scpSize = page => sizes[page] ??= scpSize(page);
 
         Body.Children.Add(CartridgeDialog.Section("Disc.Content"));
@@ -94,7 +95,7 @@ public sealed class DiscDialog : DialogBase
     public DiscOptions Options => new(DiscExport.CpcName(name.Text), Pages, palette.IsChecked == true, packed.IsChecked == true);
 
     private IReadOnlyList<int> Pages => slideShow.IsChecked == true
-        ? Enumerable.Range(0, 8).Where(p => pageBoxes[p].IsChecked == true).ToList()
+        ? Enumerable.Range(0, Project.PageCount).Where(p => pageBoxes[p].IsChecked == true).ToList()
         : [activePage];
 
     /// <summary>A box for an option, shown only where the disc can take it.</summary>
