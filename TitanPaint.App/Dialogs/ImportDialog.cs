@@ -203,7 +203,7 @@ public sealed class ImportDialog : DialogBase
             Foreground = (System.Windows.Media.Brush)FindResource("Brush.TextMuted"),
         };
         // Only the channel sliders pass a colour; the others keep the style's track.
-        if (track is { } track2) slider.Background = new SolidColorBrush(track2);
+        if (track is { } tint) slider.Background = new SolidColorBrush(tint);
         slider.VerticalAlignment = VerticalAlignment.Center;
         slider.ToolTip = Loc.Get("Import.AdjustHint");
         // Double-click is a quick reset of this one slider to neutral.
@@ -211,10 +211,10 @@ public sealed class ImportDialog : DialogBase
         slider.ValueChanged += (_, _) =>
         {
             // Uses the same rounding as Adjust, so the label shows the value that will be applied.
-            int value16 = Value(slider);
+            int rounded = Value(slider);
             // Positive values get an explicit plus sign; zero and negatives print as they are.
-            value.Text = value16 > 0 ? "+" + value16 : value16.ToString();
-            value.Foreground = (System.Windows.Media.Brush)FindResource(value16 == 0 ? "Brush.TextMuted" : "Brush.AccentBright");
+            value.Text = rounded > 0 ? "+" + rounded : rounded.ToString();
+            value.Foreground = (System.Windows.Media.Brush)FindResource(rounded == 0 ? "Brush.TextMuted" : "Brush.AccentBright");
             ScheduleUpdate();
         };
         foreach ((UIElement element, int c) in new (UIElement, int)[] { (label, column), (slider, column + 1), (value, column + 2) })
