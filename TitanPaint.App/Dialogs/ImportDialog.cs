@@ -56,7 +56,7 @@ public sealed class ImportDialog : DialogBase
         });
 
         // Preview sized as the displayed screen, framed by the border.
-        double latticeAspect = (double)(format.Height * 2) / (format.Width * ScreenModeInfo.PixelWidthUnits(format.Mode));
+        double latticeAspect = (double)(format.Height * ScreenModeInfo.PixelHeightUnits) / (format.Width * ScreenModeInfo.PixelWidthUnits(format.Mode));
         RenderOptions.SetBitmapScalingMode(preview, BitmapScalingMode.NearestNeighbor);
         preview.Width = PreviewWidth;
         preview.Height = Math.Round(PreviewWidth * latticeAspect);
@@ -203,7 +203,7 @@ public sealed class ImportDialog : DialogBase
             Foreground = (System.Windows.Media.Brush)FindResource("Brush.TextMuted"),
         };
         // Only the channel sliders pass a colour; the others keep the style's track.
-        if (track is { } track2) slider.Background = new SolidColorBrush(track2);
+        if (track is { } tint) slider.Background = new SolidColorBrush(tint);
         slider.VerticalAlignment = VerticalAlignment.Center;
         slider.ToolTip = Loc.Get("Import.AdjustHint");
         // Double-click is a quick reset of this one slider to neutral.
@@ -211,10 +211,10 @@ public sealed class ImportDialog : DialogBase
         slider.ValueChanged += (_, _) =>
         {
             // Uses the same rounding as Adjust, so the label shows the value that will be applied.
-            int value16 = Value(slider);
+            int rounded = Value(slider);
             // Positive values get an explicit plus sign; zero and negatives print as they are.
-            value.Text = value16 > 0 ? "+" + value16 : value16.ToString();
-            value.Foreground = (System.Windows.Media.Brush)FindResource(value16 == 0 ? "Brush.TextMuted" : "Brush.AccentBright");
+            value.Text = rounded > 0 ? "+" + rounded : rounded.ToString();
+            value.Foreground = (System.Windows.Media.Brush)FindResource(rounded == 0 ? "Brush.TextMuted" : "Brush.AccentBright");
             ScheduleUpdate();
         };
         foreach ((UIElement element, int c) in new (UIElement, int)[] { (label, column), (slider, column + 1), (value, column + 2) })
@@ -228,7 +228,7 @@ public sealed class ImportDialog : DialogBase
     private static Slider AdjustSlider() => new()
     {
         Style = (Style)System.Windows.Application.Current.FindResource("LevelSlider"),
-        Minimum = -100, Maximum = 100, Value = 0,
+        Minimum = ImageAdjust.Min, Maximum = ImageAdjust.Max, Value = 0,
         SmallChange = 1, LargeChange = 10, TickFrequency = 1,
     };
 
@@ -269,7 +269,7 @@ public sealed class ImportDialog : DialogBase
         Rgb24 border = resultPalette.Border.DisplayRgb;
         previewFrame.Background = new SolidColorBrush(Color.FromRgb(border.R, border.G, border.B));
         // The classic CPC has 27 selectable inks; the other machine kind is given 4096.
-        int inkLimit = resultPalette.Machine == MachineKind.Classic ? 27 : 4096;
+        int inkLimit = resultPalette.Machine == MachineKind.Classic ? HardwareColor.ClassicColorCount : 4096;
         info.Text = Options.Palette == ImportPalette.Optimal
             ? Loc.Format("Import.OptimalInfo", format.InkCount, inkLimit)
             : Loc.Format("Import.KeepInfo", format.InkCount);
