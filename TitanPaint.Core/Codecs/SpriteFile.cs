@@ -4,7 +4,7 @@ using TitanPaint.Core.Imaging;
 
 namespace TitanPaint.Core.Codecs;
 
-/// <summary>Sprite-sheet export (m6): the atlas as 16×16 hardware sprites (256 bytes each), plus
+/// <summary>Sprite-sheet export: the atlas as 16×16 hardware sprites (256 bytes each), plus
 /// the Plus palette. With the AMSDOS header, SPRITES loads at $4000 and its palette at $6422.</summary>
 public static class SpriteFile
 {

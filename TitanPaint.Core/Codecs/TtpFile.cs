@@ -7,7 +7,7 @@ using TitanPaint.Core.Projects;
 
 namespace TitanPaint.Core.Codecs;
 
-/// <summary>The .TTP project: a magic, a version and tagged chunks (m6). The eight pages
+/// <summary>The .TTP project: a magic, a version and tagged chunks. The eight pages
 /// travel as deflate-compressed index planes, one chunk each.
 /// v2 adds the sprite layout; v1 files still open.</summary>
 public static class TtpFile

@@ -3,7 +3,7 @@ using TitanPaint.Core.Hardware;
 
 namespace TitanPaint.Core.Codecs;
 
-/// <summary>A deliberately tiny Z80 assembler (m6): a handful of instructions, with
+/// <summary>A deliberately tiny Z80 assembler: a handful of instructions, with
 /// labels and jumps resolved at output time.</summary>
 internal sealed class Z80Assembler
 {
