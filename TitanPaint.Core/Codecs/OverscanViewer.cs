@@ -52,8 +52,8 @@ public static class OverscanViewer
                0xAF, 0xED, 0x79);
         z.Emit(0x01, 0x8C | mode, 0x7F, 0xED, 0x49);         // Gate array mode, no ROM.
 
-        // The first 2 KB at &0000 are saved at SaveAddress before the screen covers them, and line
-        // 120 restores them afterwards.
+        // The first 2 KB at &0000 are saved at SaveAddress before the screen covers them, and are
+        // restored afterwards.
         z.Ldir(0x0000, SaveAddress, SaveSize);
         z.Ldir(LoadAddress, 0x0000, 0x8000);
 

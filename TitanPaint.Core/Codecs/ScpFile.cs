@@ -94,7 +94,7 @@ public static class ScpFile
         z.Call(UpperRomDisable);
 
         // The previous ROM state comes back in A from the disable call and is pushed here to be
-        // popped before the restore at line 481.
+        // popped before the restore.
         z.Emit(0xF5);                              // Keeps the previous ROM state.
         z.LdHl("data");
         z.Emit(0x11, 0x00, 0xC0);                  // The bytes it goes to.
