@@ -116,16 +116,16 @@ public static class DiscExport {
         // BASIC line numbers go up in tens.
         int number = 40;
         // The overscan screens load at &1800, so MEMORY has to come down below them.
-        if (overscan) { lines.Add($"{number} MEMORY &{6143:X}:LOAD\"{basic}.BIN\",&{38912:X4}"); number += 10; }
+        if (overscan) { lines.Add($"{number} MEMORY &{OverscanViewer.Himem:X}:LOAD\"{basic}.BIN\",&{OverscanViewer.CodeAddress:X4}"); number += 10; }
         // The Plus viewer at &9800 must not be overwritten by BASIC.
-        else if (plus) { lines.Add($"{number} MEMORY &{38911:X4}:LOAD\"{basic}.BIN\",&{38912:X4}"); number += 10; }
+        else if (plus) { lines.Add($"{number} MEMORY &{PlusViewer.Himem:X4}:LOAD\"{basic}.BIN\",&{PlusViewer.CodeAddress:X4}"); number += 10; }
         // This is the first LOAD line, where several screens loop back to.
         int top = number;
         foreach (var s in screens)
         {
             lines.Add(overscan
-                ? $"{number} LOAD\"{s}.SCR\",&{6144:X4}:CALL &{38912:X4}"
-                : $"{number} LOAD\"{s}.SCR\",&{format.MemoryBase:X4}:CALL &{(plus ? 38912 : 47896):X4}");
+                ? $"{number} LOAD\"{s}.SCR\",&{OverscanViewer.LoadAddress:X4}:CALL &{OverscanViewer.CodeAddress:X4}"
+                : $"{number} LOAD\"{s}.SCR\",&{format.MemoryBase:X4}:CALL &{(plus ? PlusViewer.CodeAddress : 47896):X4}");
             number += 10;
         }
         // One screen ends by restoring mode 1 with fixed inks. Several screens cycle forever
@@ -133,7 +133,7 @@ public static class DiscExport {
         lines.Add(screens.Count == 1 ? $"{number} MODE 1:INK 0,1:INK 1,24:INK 2,20:INK 3,6:BORDER 1"
                                      : $"{number} GOTO {top}");
         // The overscan viewer's 2 KB must hold its code and the tokenised loader.
-        if (overscan && 368 + BasicProgram.Tokenise(lines).Length + 256 > 2048)
+        if (overscan && 368 + BasicProgram.Tokenise(lines).Length + 256 > OverscanViewer.SaveSize)
             throw new InvalidOperationException("The overscan loader is too long for the viewer's save area.");
         var disc = new DskImage();
         var files = new List<string>();
