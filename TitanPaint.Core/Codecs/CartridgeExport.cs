@@ -56,7 +56,7 @@ public static class CartridgeExport
         }
         var chosen = pages.Distinct().ToList();
         if (chosen.Count == 0) { throw new ArgumentException("No page to put on the cartridge.", nameof(pages)); }
-        if (chosen.Any(p => p is < 0 or > 7))
+        if (chosen.Any(p => p is < 0 or >= Project.PageCount))
         {
             throw new ArgumentOutOfRangeException(nameof(pages));
         }

@@ -63,7 +63,7 @@ public static class DiscExport {
         // options.
         int screens(int p) => SpaceNeeded(format, new DiscOptions(DefaultName, Enumerable.Range(0, p).ToList(), includePalette, false), machine: machine);
         // 8 is the most Write accepts, since pages must be 0 to 7.
-        var pages = 8;
+        var pages = Project.PageCount;
         while (pages > 1 && screens(pages) > DskImage.Capacity) pages--;
         return pages;
     }
@@ -95,7 +95,7 @@ public static class DiscExport {
         // Duplicates collapse, and the pages go on the disc in ascending order, whatever order
         // they were given in.
         var order = options.Pages.Distinct().Order().ToList();
-        if (order.Any(p => p < 0 || p >= 8)) throw new ArgumentOutOfRangeException(nameof(options));
+        if (order.Any(p => p < 0 || p >= Project.PageCount)) throw new ArgumentOutOfRangeException(nameof(options));
         var basic = CpcName(options.Name);
         var screens = ScreenNames(basic, order);
         var format = project.Format;

@@ -28,7 +28,7 @@ public static class TtpFile
             Chunk(writer, "INFO", [
                 project.Machine == MachineKind.Plus ? (byte)1 : (byte)0,
                 (byte)project.Format.Mode, (byte)project.Format.Layout,
-                (byte)project.ActivePageIndex, 8]);
+                (byte)project.ActivePageIndex, Project.PageCount]);
             // The 17 inks as GA words (firmware numbers on a classic machine).
             var paletteBytes = new byte[34];
             // Ink 16 is included, making 17 words, which is 34 bytes.
@@ -40,7 +40,7 @@ public static class TtpFile
                 paletteBytes[2 * ink + 1] = (byte)(word >> 8);
             }
             Chunk(writer, "PALT", paletteBytes);
-            for (var index = 0; index < 8; index++)
+            for (var index = 0; index < Project.PageCount; index++)
             {
                 using var packed = new MemoryStream();
                 // The first byte is the page index, and the deflate data follows it, as Read
@@ -142,7 +142,7 @@ public static class TtpFile
         foreach (var (index, data) in pages)
         {
             // Page indexes of 8 or more are ignored rather than rejected.
-            if (index >= 8) continue;
+            if (index >= Project.PageCount) continue;
             var target = project.Pages[index].Image;
             var pixels = new byte[target.Width * target.Height];
             using (var deflate = new DeflateStream(new MemoryStream(data), CompressionMode.Decompress))
@@ -155,7 +155,7 @@ public static class TtpFile
             target.Restore(pixels);
         }
         // An out-of-range active page falls back to the first page.
-        project.ActivePageIndex = activePage < 8 ? activePage : 0;
+        project.ActivePageIndex = activePage < Project.PageCount ? activePage : 0;
         return project;
     }
 
