@@ -45,7 +45,7 @@ public static class DiscExport {
         // The screen gets 0x80 for its header, and a packed page is budgeted at its worst case.
         // Example: a 16384-byte screen packed is 16384 + 128 + 512 + 128 = 17152 bytes, or 17
         // blocks.
-        var loaded = 0x80 + (options.Compressed ? format.MemorySize + format.MemorySize / 0x80 + 512 : format.MemorySize);
+        var loaded = AmsdosHeader.Size + (options.Compressed ? format.MemorySize + format.MemorySize / 0x80 + 512 : format.MemorySize);
         // 528 and 640 are the budgets for the loader and the routine, one block each. 367 is the
         // 239-byte palette plus its 128-byte header.
         return DskImage.SpaceFor(528)

@@ -190,7 +190,7 @@ public sealed class DskImage
             // A file with an AMSDOS header is cut to the length the header gives.
             var hdr = AmsdosHeader.TryParse(bytes);
             // A header that claims more bytes than were read leaves the file whole.
-            if (hdr != null && RecordSize + hdr.Length <= bytes.Length) bytes = bytes[..(RecordSize + hdr.Length)];
+            if (hdr != null && AmsdosHeader.Size + hdr.Length <= bytes.Length) bytes = bytes[..(AmsdosHeader.Size + hdr.Length)];
             files.Add(new DiscFile(user, name, ext, bytes));
         }
         return files;

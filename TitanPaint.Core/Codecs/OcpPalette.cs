@@ -35,7 +35,7 @@ public static class OcpPalette
     public static (ScreenMode Mode, Palette Palette) Read(ReadOnlySpan<byte> file)
     {
         // The 128-byte AMSDOS header is skipped when one is found.
-        var body = AmsdosHeader.TryParse(file) != null ? file[128..] : file;
+        var body = AmsdosHeader.TryParse(file) != null ? file[AmsdosHeader.Size..] : file;
         if (body.Length < Size) throw new InvalidDataException("An OCP palette is 239 bytes long.");
         // Only modes 0 to 2 are accepted.
         if (body[0] > 2) throw new InvalidDataException($"Unknown screen mode {body[0]}.");

@@ -25,7 +25,7 @@ public static class ScrFile
     {
         // A file with a valid AMSDOS header has its 128-byte header skipped; any other file is
         // read as a raw dump.
-        var payload = AmsdosHeader.TryParse(file) is not null ? file[128..] : file;
+        var payload = AmsdosHeader.TryParse(file) is not null ? file[AmsdosHeader.Size..] : file;
         return ScreenCodec.Decode(payload, format);
     }
 }
