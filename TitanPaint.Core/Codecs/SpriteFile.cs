@@ -34,12 +34,12 @@ public static class SpriteFile
     {
         var bytes = new byte[BytesPerSprite];
         // Cells are numbered row by row: with 8 columns, index 10 starts at x 32, y 16.
-        var x0 = index % format.SpriteColumns * 16;
-        var y0 = index / format.SpriteColumns * 16;
-        for (var y = 0; y < 16; y++)
-        for (var x = 0; x < 16; x++)
+        var x0 = index % format.SpriteColumns * ScreenFormat.SpriteSize;
+        var y0 = index / format.SpriteColumns * ScreenFormat.SpriteSize;
+        for (var y = 0; y < ScreenFormat.SpriteSize; y++)
+        for (var x = 0; x < ScreenFormat.SpriteSize; x++)
             if (image.Contains(x0 + x, y0 + y))
-                bytes[y * 16 + x] = (byte)(image[x0 + x, y0 + y] & 0x0F);
+                bytes[y * ScreenFormat.SpriteSize + x] = (byte)(image[x0 + x, y0 + y] & 0x0F);
         return bytes;
     }
 
@@ -52,7 +52,7 @@ public static class SpriteFile
         var bytes = new byte[30];
         // Ink 0 is skipped because it is transparent in a sprite; 15 inks of 2 bytes give 30
         // bytes.
-        for (var ink = 1; ink < 16; ink++)
+        for (var ink = 1; ink < Palette.InkSlots; ink++)
         {
             var word = palette[ink].AsicWord;
             bytes[2 * (ink - 1)] = (byte)word;
