@@ -32,7 +32,7 @@ public static class TtpFile
             // The 17 inks as GA words (firmware numbers on a classic machine).
             var paletteBytes = new byte[34];
             // Ink 16 is included, making 17 words, which is 34 bytes.
-            for (var ink = 0; ink <= 16; ink++)
+            for (var ink = 0; ink <= Palette.BorderPen; ink++)
             {
                 var color = project.Palette[ink];
                 var word = color.Machine == MachineKind.Plus ? color.AsicWord : (ushort)color.FirmwareNumber;
@@ -130,7 +130,7 @@ public static class TtpFile
         if (project is null) throw new InvalidDataException("The project header is missing.");
         // A missing or short palette chunk leaves the default inks of the new project.
         if (paletteData is { Length: >= 34 })
-            for (var ink = 0; ink <= 16; ink++)
+            for (var ink = 0; ink <= Palette.BorderPen; ink++)
             {
                 // The Plus word is unpacked as red in bits 4-7, green in bits 8-11 and blue in
                 // bits 0-3.
