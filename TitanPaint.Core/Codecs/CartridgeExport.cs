@@ -87,7 +87,7 @@ public static class CartridgeExport
     {
         int mode = (int)format.Mode;
         int banksPerScreen = BanksPerScreen(format);
-        bool scans = format.Layout == ScreenLayout.Overscan;
+        bool overscan = format.Layout == ScreenLayout.Overscan;
         var asm = new Z80Assembler(0);
         asm.Emit(0xf3); // di
         asm.Emit(0x31, 0xf0, 0xbf); // ld sp, &bff0
@@ -123,7 +123,7 @@ public static class CartridgeExport
             for (int half = 0; half < banksPerScreen; half++)
             {
                 int bank = 1 + screen * banksPerScreen + half;
-                int window = scans ? format.MemoryBase + half * BankSize : format.MemoryBase;
+                int window = overscan ? format.MemoryBase + half * BankSize : format.MemoryBase;
                 asm.Emit(0x01, 0x80 + bank, 0xdf, 0xed, 0x49); // Select the bank.
                 asm.Emit(0x01, 0x80 | mode, 0x7f, 0xed, 0x49);
                 asm.Ldir(0xc000, window, BankSize);
