@@ -90,7 +90,7 @@ public static class CartridgeExport
         bool overscan = format.Layout == ScreenLayout.Overscan;
         var asm = new Z80Assembler(0);
         asm.Emit(0xf3); // di
-        asm.Emit(0x31, 0xf0, 0xbf); // ld sp, &bff0
+        asm.Emit(0x31, Stack & 0xff, Stack >> 8); // ld sp, &bff0
         asm.Emit(0xed, 0x56); // im 1
         asm.Jp("start");
         while (asm.Here < 0x38) { asm.Emit(0x00); } // Filled up to the interrupt vector.
