@@ -30,9 +30,9 @@ public static class PlusPalette
         z.Emit(0x01, 0xB8, 0x7F, 0xED, 0x49);
 
         // HL points at the pen registers at &6400, two bytes per pen; the border follows at &6420.
-        z.Emit(0x21, 0x00, 0x64);
+        z.Emit(0x21, PenAddress & 0xFF, PenAddress >> 8);
         for (var ink = 0; ink < inkCount; ink++) Word(z, palette[ink].AsicWord);
-        z.Emit(0x21, 0x20, 0x64);
+        z.Emit(0x21, BorderAddress & 0xFF, BorderAddress >> 8);
         Word(z, palette.Border.AsicWord);
 
         // Lock it again.
