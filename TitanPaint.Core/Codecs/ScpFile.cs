@@ -100,7 +100,7 @@ public static class ScpFile
         z.Emit(0x11, 0x00, 0xC0);                  // The bytes it goes to.
 
         z.Label("next");
-        z.Emit(0x7E, 0x23, 0xFE, 0xFF);            // ld a,(hl) ; inc hl ; cp &FF
+        z.Emit(0x7E, 0x23, 0xFE, End);             // ld a,(hl) ; inc hl ; cp &FF
         z.Jr("done", sense: 0x28);                 // jr z
         z.Emit(0xFE, MaxLiteral);
         z.Jr("copy", sense: 0x30);                 // jr nc
