@@ -61,10 +61,10 @@ public static class DiscExport {
     {
         // Pages are counted as raw screens here. Write checks the space again with the actual
         // options.
-        int screens(int p) => SpaceNeeded(format, new DiscOptions(DefaultName, Enumerable.Range(0, p).ToList(), includePalette, false), machine: machine);
+        int space(int p) => SpaceNeeded(format, new DiscOptions(DefaultName, Enumerable.Range(0, p).ToList(), includePalette, false), machine: machine);
         // 8 is the most Write accepts, since pages must be 0 to 7.
         var pages = Project.PageCount;
-        while (pages > 1 && screens(pages) > DskImage.Capacity) pages--;
+        while (pages > 1 && space(pages) > DskImage.Capacity) pages--;
         return pages;
     }
     /// <summary>A name as a CPC file name of at most 8 characters. A name with nothing
