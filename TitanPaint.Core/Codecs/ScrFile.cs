@@ -12,12 +12,12 @@ public static class ScrFile
     public static byte[] Write(IndexedImage image, ScreenFormat format, bool withAmsdosHeader,
                                string cpcName = "SCREEN")
     {
-        var brut = ScreenCodec.Encode(image, format);
-        if (!withAmsdosHeader) return brut;
+        var dump = ScreenCodec.Encode(image, format);
+        if (!withAmsdosHeader) return dump;
 
         var header = new AmsdosHeader(cpcName, "SCR", AmsdosFileType.Binary, format.MemoryBase,
-                                      brut.Length, 0).ToBytes();
-        return [.. header, .. brut];
+                                      dump.Length, 0).ToBytes();
+        return [.. header, .. dump];
     }
 
     /// <summary>Reads the 16384/32768 bytes, with or without an AMSDOS header.</summary>
