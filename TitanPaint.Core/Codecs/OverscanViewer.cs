@@ -43,8 +43,7 @@ public static class OverscanViewer
         var mode = (int)format.Mode;
         var z = new Z80Assembler(CodeAddress);
 
-        z.Emit(0xF3)                                         // di
-         ;
+        z.Emit(0xF3);                                        // di
         if (plus is not null) PlusPalette.Emit(z, plus, format.InkCount);
 
         // This writes 0 to port &FA7E before the gate array is set.
