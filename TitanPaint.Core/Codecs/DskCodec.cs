@@ -6,7 +6,7 @@ namespace TitanPaint.Core.Codecs;
 /// <summary>What to put on a disc.</summary>
 /// <param name="Name">The name the files get on the disc.</param>
 /// <param name="Pages">Which screens go on the disc, in slideshow order.</param>
-/// <param name="IncludePalette">Add a BASIC program that sets the palette first.</param>
+/// <param name="IncludePalette">Add the palette as an OCP palette file.</param>
 /// <param name="Compressed">Pack each screen instead of storing it raw.</param>
 public sealed record DiscOptions(
     string Name,
@@ -18,7 +18,7 @@ public sealed record DiscOptions(
 /// <param name="Dsk">The .DSK file.</param>
 /// <param name="RunCommand">The line to type at BASIC to start it — <c>RUN"name"</c> — or null when there is none.</param>
 /// <param name="Files">What went on the disc, as the files will be named there.</param>
-/// <param name="Listing">The catalogue, for showing to a person.</param>
+/// <param name="Listing">The BASIC loader, for showing to a person.</param>
 public sealed record DiscResult(
     byte[] Dsk,
     string? RunCommand,
