@@ -56,7 +56,7 @@ public static class CartridgeExport
         }
         var chosen = pages.Distinct().ToList();
         if (chosen.Count == 0) { throw new ArgumentException("No page to put on the cartridge.", nameof(pages)); }
-        if (chosen.Any(p => p is < 0 or > 7))
+        if (chosen.Any(p => p is < 0 or >= Project.PageCount))
         {
             throw new ArgumentOutOfRangeException(nameof(pages));
         }
@@ -87,10 +87,10 @@ public static class CartridgeExport
     {
         int mode = (int)format.Mode;
         int banksPerScreen = BanksPerScreen(format);
-        bool scans = format.Layout == ScreenLayout.Overscan;
+        bool overscan = format.Layout == ScreenLayout.Overscan;
         var asm = new Z80Assembler(0);
         asm.Emit(0xf3); // di
-        asm.Emit(0x31, 0xf0, 0xbf); // ld sp, &bff0
+        asm.Emit(0x31, Stack & 0xff, Stack >> 8); // ld sp, &bff0
         asm.Emit(0xed, 0x56); // im 1
         asm.Jp("start");
         while (asm.Here < 0x38) { asm.Emit(0x00); } // Filled up to the interrupt vector.
@@ -123,7 +123,7 @@ public static class CartridgeExport
             for (int half = 0; half < banksPerScreen; half++)
             {
                 int bank = 1 + screen * banksPerScreen + half;
-                int window = scans ? format.MemoryBase + half * BankSize : format.MemoryBase;
+                int window = overscan ? format.MemoryBase + half * BankSize : format.MemoryBase;
                 asm.Emit(0x01, 0x80 + bank, 0xdf, 0xed, 0x49); // Select the bank.
                 asm.Emit(0x01, 0x80 | mode, 0x7f, 0xed, 0x49);
                 asm.Ldir(0xc000, window, BankSize);

@@ -45,7 +45,7 @@ public static class DiscExport {
         // The screen gets 0x80 for its header, and a packed page is budgeted at its worst case.
         // Example: a 16384-byte screen packed is 16384 + 128 + 512 + 128 = 17152 bytes, or 17
         // blocks.
-        var loaded = 0x80 + (options.Compressed ? format.MemorySize + format.MemorySize / 0x80 + 512 : format.MemorySize);
+        var loaded = AmsdosHeader.Size + (options.Compressed ? format.MemorySize + format.MemorySize / 0x80 + 512 : format.MemorySize);
         // 528 and 640 are the budgets for the loader and the routine, one block each. 367 is the
         // 239-byte palette plus its 128-byte header.
         return DskImage.SpaceFor(528)
@@ -61,10 +61,10 @@ public static class DiscExport {
     {
         // Pages are counted as raw screens here. Write checks the space again with the actual
         // options.
-        int screens(int p) => SpaceNeeded(format, new DiscOptions(DefaultName, Enumerable.Range(0, p).ToList(), includePalette, false), machine: machine);
+        int space(int p) => SpaceNeeded(format, new DiscOptions(DefaultName, Enumerable.Range(0, p).ToList(), includePalette, false), machine: machine);
         // 8 is the most Write accepts, since pages must be 0 to 7.
-        var pages = 8;
-        while (pages > 1 && screens(pages) > DskImage.Capacity) pages--;
+        var pages = Project.PageCount;
+        while (pages > 1 && space(pages) > DskImage.Capacity) pages--;
         return pages;
     }
     /// <summary>A name as a CPC file name of at most 8 characters. A name with nothing
@@ -95,7 +95,7 @@ public static class DiscExport {
         // Duplicates collapse, and the pages go on the disc in ascending order, whatever order
         // they were given in.
         var order = options.Pages.Distinct().Order().ToList();
-        if (order.Any(p => p < 0 || p >= 8)) throw new ArgumentOutOfRangeException(nameof(options));
+        if (order.Any(p => p < 0 || p >= Project.PageCount)) throw new ArgumentOutOfRangeException(nameof(options));
         var basic = CpcName(options.Name);
         var screens = ScreenNames(basic, order);
         var format = project.Format;
@@ -116,16 +116,16 @@ public static class DiscExport {
         // BASIC line numbers go up in tens.
         int number = 40;
         // The overscan screens load at &1800, so MEMORY has to come down below them.
-        if (overscan) { lines.Add($"{number} MEMORY &{6143:X}:LOAD\"{basic}.BIN\",&{38912:X4}"); number += 10; }
+        if (overscan) { lines.Add($"{number} MEMORY &{OverscanViewer.Himem:X}:LOAD\"{basic}.BIN\",&{OverscanViewer.CodeAddress:X4}"); number += 10; }
         // The Plus viewer at &9800 must not be overwritten by BASIC.
-        else if (plus) { lines.Add($"{number} MEMORY &{38911:X4}:LOAD\"{basic}.BIN\",&{38912:X4}"); number += 10; }
+        else if (plus) { lines.Add($"{number} MEMORY &{PlusViewer.Himem:X4}:LOAD\"{basic}.BIN\",&{PlusViewer.CodeAddress:X4}"); number += 10; }
         // This is the first LOAD line, where several screens loop back to.
         int top = number;
         foreach (var s in screens)
         {
             lines.Add(overscan
-                ? $"{number} LOAD\"{s}.SCR\",&{6144:X4}:CALL &{38912:X4}"
-                : $"{number} LOAD\"{s}.SCR\",&{format.MemoryBase:X4}:CALL &{(plus ? 38912 : 47896):X4}");
+                ? $"{number} LOAD\"{s}.SCR\",&{OverscanViewer.LoadAddress:X4}:CALL &{OverscanViewer.CodeAddress:X4}"
+                : $"{number} LOAD\"{s}.SCR\",&{format.MemoryBase:X4}:CALL &{(plus ? PlusViewer.CodeAddress : 47896):X4}");
             number += 10;
         }
         // One screen ends by restoring mode 1 with fixed inks. Several screens cycle forever
@@ -133,7 +133,7 @@ public static class DiscExport {
         lines.Add(screens.Count == 1 ? $"{number} MODE 1:INK 0,1:INK 1,24:INK 2,20:INK 3,6:BORDER 1"
                                      : $"{number} GOTO {top}");
         // The overscan viewer's 2 KB must hold its code and the tokenised loader.
-        if (overscan && 368 + BasicProgram.Tokenise(lines).Length + 256 > 2048)
+        if (overscan && 368 + BasicProgram.Tokenise(lines).Length + 256 > OverscanViewer.SaveSize)
             throw new InvalidOperationException("The overscan loader is too long for the viewer's save area.");
         var disc = new DskImage();
         var files = new List<string>();

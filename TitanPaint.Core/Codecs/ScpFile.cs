@@ -94,13 +94,13 @@ public static class ScpFile
         z.Call(UpperRomDisable);
 
         // The previous ROM state comes back in A from the disable call and is pushed here to be
-        // popped before the restore at line 481.
+        // popped before the restore.
         z.Emit(0xF5);                              // Keeps the previous ROM state.
         z.LdHl("data");
         z.Emit(0x11, 0x00, 0xC0);                  // The bytes it goes to.
 
         z.Label("next");
-        z.Emit(0x7E, 0x23, 0xFE, 0xFF);            // ld a,(hl) ; inc hl ; cp &FF
+        z.Emit(0x7E, 0x23, 0xFE, End);             // ld a,(hl) ; inc hl ; cp &FF
         z.Jr("done", sense: 0x28);                 // jr z
         z.Emit(0xFE, MaxLiteral);
         z.Jr("copy", sense: 0x30);                 // jr nc
