@@ -52,15 +52,15 @@ public sealed class TitanLogo : FrameworkElement
                         int column = origin + col;
                         double x = x0 + column * Block, y = row * Block;
                         if (pass == 0)
-                            dc.DrawRectangle(shadow, null, new Rect(x + 4, y + 4, Block - 1.5, Block - 1.5));
+                            dc.DrawRectangle(shadow, null, new Rect(x + 4, y + 4, Block - Gap, Block - Gap));
                         else
                         {
                             // Gradient runs diagonally: each row shifts the hue by 0.6 column.
                             // Example: column 10, row 5 gives (10+3)/31*12 = 5.03, so index 5.
                             int index = (int)((column + row * 0.6) / 31.0 * Rainbow.Length) % Rainbow.Length;
-                            dc.DrawRectangle(new SolidColorBrush(Cpc(Rainbow[index])), null, new Rect(x, y, Block - 1.5, Block - 1.5));
+                            dc.DrawRectangle(new SolidColorBrush(Cpc(Rainbow[index])), null, new Rect(x, y, Block - Gap, Block - Gap));
                             // Highlight across the top 3 pixels of each block.
-                            dc.DrawRectangle(shine, null, new Rect(x, y, Block - 1.5, 3));
+                            dc.DrawRectangle(shine, null, new Rect(x, y, Block - Gap, 3));
                         }
                     }
 
