@@ -76,10 +76,10 @@ public sealed class TitanLogo : FrameworkElement
         dc.DrawText(wordText, new Point((ActualWidth - wordText.Width) / 2, wordTop));
 
         // Under the wordmark: one segment per firmware colour.
-        double step = Columns * Block / Columns;
+        double step = Columns * Block / HardwareColor.ClassicColorCount;
         // Strip sits 84 pixels below the wordmark's top, clear of the 66-point text.
         double wordBottom = wordTop + 84;
-        for (int i = 0; i < Columns; i++)
+        for (int i = 0; i < HardwareColor.ClassicColorCount; i++)
             dc.DrawRectangle(new SolidColorBrush(Cpc(i)), null, new Rect(x0 + i * step, wordBottom, step - 1, 6));
     }
 
