@@ -202,7 +202,7 @@ public sealed class PaletteBar : Grid
         borderSwatch.MouseLeftButtonDown += (_, e) =>
         {
             // 16 stands for the border in EditColorRequested, after inks 0-15.
-            EditColorRequested?.Invoke(this, 16);
+            EditColorRequested?.Invoke(this, Palette.BorderPen);
             e.Handled = true;
         };
         borderSwatch.MouseRightButtonDown += (_, e) =>
