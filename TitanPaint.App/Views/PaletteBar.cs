@@ -297,7 +297,7 @@ public sealed class PaletteBar : Grid
         }
         // The swatch's thick border shows the page border color, leaving the backdrop visible in
         // the middle.
-        borderSwatch.BorderBrush = (Brush)PageBitmap.ToBrush(vm.Palette.Border, vm.Profile);
+        borderSwatch.BorderBrush = PageBitmap.ToBrush(vm.Palette.Border, vm.Profile);
         UpdateSelection();
         UpdateRecolorGlyph();
     }
