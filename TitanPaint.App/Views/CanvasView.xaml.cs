@@ -144,8 +144,8 @@ public partial class CanvasView : UserControl
             return;
         }
         defaultPending = fitPending = false;
-        if (vm.Zoom == 3) UpdateLayoutSizes();
-        else vm.Zoom = 3; // the property change resizes the layout
+        if (vm.Zoom == MainViewModel.DefaultZoom) UpdateLayoutSizes();
+        else vm.Zoom = MainViewModel.DefaultZoom; // the property change resizes the layout
         // The layout must run first so ScrollableWidth and ScrollableHeight belong to the new size
         // before the view is centred.
         UpdateLayout();
