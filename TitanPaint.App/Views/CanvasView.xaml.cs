@@ -125,7 +125,7 @@ public partial class CanvasView : UserControl
             // 2 units high, the border is added on both sides, and the total is scaled by level /
             // 2. For example, 256 pixels × 2 units at level 3 gives 768.
             double w = (f.Width * ScreenModeInfo.PixelWidthUnits(f.Mode) + b * 2 * f.BorderWidthUnits) * level / 2.0;
-            double h = (f.Height * 2 + b * (f.BorderTopUnits + f.BorderBottomUnits)) * level / 2.0;
+            double h = (f.Height * ScreenModeInfo.PixelHeightUnits + b * (f.BorderTopUnits + f.BorderBottomUnits)) * level / 2.0;
             // The last level that fits wins, so with levels in rising order it is the largest. If
             // none fits, the first level is kept.
             if (w <= viewportW && h <= viewportH) fit = level;
@@ -209,7 +209,7 @@ public partial class CanvasView : UserControl
         // Horizontal and vertical sizes come from device pixels and are divided by each axis's own
         // DPI scale, so an image pixel covers whole device pixels.
         double devicePerImage = ScreenModeInfo.PixelWidthUnits(vm!.Format.Mode) * vm.Scale;
-        double devicePerRow = 2 * (double)vm.Scale;
+        double devicePerRow = ScreenModeInfo.PixelHeightUnits * vm.Scale;
         return (devicePerImage / dpi.DpiScaleX, devicePerRow / dpi.DpiScaleY);
     }
 
