@@ -367,7 +367,7 @@ public partial class CanvasView : UserControl
         var (pixelW, pixelH) = PixelSizeDip();
         var dpi = VisualTreeHelper.GetDpi(this);
         var area = vm.IsDrawingZone ? null : vm.RetouchBrushArea(x, y);
-        var rect = area is { } a ? a : new PixelRect(x, y, x, y);
+        var rect = area ?? new PixelRect(x, y, x, y);
         // The threshold is measured in device pixels, not DIPs. A larger retouch area is always
         // marked.
         if (pixelW * dpi.DpiScaleX < 3 && rect.Width == 1 && rect.Height == 1)
