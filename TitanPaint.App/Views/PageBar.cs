@@ -8,6 +8,7 @@ using TitanPaint.App.Rendering;
 using TitanPaint.App.Services;
 using TitanPaint.App.ViewModels;
 using TitanPaint.Core.Hardware;
+using TitanPaint.Core.Projects;
 
 namespace TitanPaint.App.Views;
 
@@ -23,17 +24,17 @@ public sealed class PageBar : StackPanel
     /// One reusable bitmap per page; UpdateThumb refreshes it in place and reassigns it as the
     /// image source.
     /// </summary>
-    private readonly PageBitmap[] bitmaps = Enumerable.Range(0, 8).Select(_ => new PageBitmap()).ToArray();
-    private readonly Border[] tiles = new Border[8];
-    private readonly Image[] thumbs = new Image[8];
-    private readonly TextBlock[] labels = new TextBlock[8];
-    private readonly Border[] keys = new Border[8];
+    private readonly PageBitmap[] bitmaps = Enumerable.Range(0, Project.PageCount).Select(_ => new PageBitmap()).ToArray();
+    private readonly Border[] tiles = new Border[Project.PageCount];
+    private readonly Image[] thumbs = new Image[Project.PageCount];
+    private readonly TextBlock[] labels = new TextBlock[Project.PageCount];
+    private readonly Border[] keys = new Border[Project.PageCount];
     private MainViewModel? vm;
 
     public PageBar()
     {
         Orientation = Orientation.Horizontal;
-        for (var page = 0; page < 8; page++) Children.Add(CreateTile(page));
+        for (var page = 0; page < Project.PageCount; page++) Children.Add(CreateTile(page));
 
         // Release Pages: the last child of the row, enabled only while a batch is held.
         var art = (FrameworkElement)FindResource("Icon.ReleasePages");
@@ -157,7 +158,7 @@ public sealed class PageBar : StackPanel
         // units and the height is doubled. For example, 320x200 at 2 units gives 46*320*2/400 =
         // 73.6, rounded to 74.
         var width = Math.Round(ThumbHeight * fmt.Width * ScreenModeInfo.PixelWidthUnits(fmt.Mode) / (fmt.Height * 2.0));
-        for (var page = 0; page < 8; page++)
+        for (var page = 0; page < Project.PageCount; page++)
         {
             thumbs[page].Width = width;
             UpdateThumb(page);
@@ -170,7 +171,7 @@ public sealed class PageBar : StackPanel
     {
         // The unsigned cast rejects negative and out-of-range pages in one test, so a change event
         // with a bad page number is ignored instead of indexing past the eight buffers.
-        if (vm == null || (uint)page >= 8) return;
+        if (vm == null || (uint)page >= Project.PageCount) return;
         bitmaps[page].Update(vm.Project.Pages[page].Image, vm.Palette, vm.Profile);
         thumbs[page].Source = bitmaps[page].Bitmap;
     }
@@ -184,7 +185,7 @@ public sealed class PageBar : StackPanel
         var batch = vm.BatchPages;
         release.IsEnabled = vm.IsBatch;
         release.Visibility = vm.MultiSelectPages ? Visibility.Visible : Visibility.Collapsed;
-        for (var page = 0; page < 8; page++)
+        for (var page = 0; page < Project.PageCount; page++)
         {
             var active = page == vm.ActivePage;
             // The active page is excluded from the batch look even when the batch holds it, so it
@@ -206,6 +207,6 @@ public sealed class PageBar : StackPanel
     private void UpdateLabels()
     {
         // Runs before Attach as well, since the labels exist from construction.
-        for (var page = 0; page < 8; page++) labels[page].Text = Loc.PageName(page);
+        for (var page = 0; page < Project.PageCount; page++) labels[page].Text = Loc.PageName(page);
     }
 }
