@@ -157,7 +157,7 @@ public sealed class PageBar : StackPanel
         // Width keeps the page's aspect ratio: page pixels are scaled by the mode's pixel-width
         // units and the height is doubled. For example, 320x200 at 2 units gives 46*320*2/400 =
         // 73.6, rounded to 74.
-        var width = Math.Round(ThumbHeight * fmt.Width * ScreenModeInfo.PixelWidthUnits(fmt.Mode) / (fmt.Height * 2.0));
+        var width = Math.Round(ThumbHeight * fmt.Width * ScreenModeInfo.PixelWidthUnits(fmt.Mode) / (fmt.Height * ScreenModeInfo.PixelHeightUnits));
         for (var page = 0; page < Project.PageCount; page++)
         {
             thumbs[page].Width = width;
