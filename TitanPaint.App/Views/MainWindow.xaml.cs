@@ -264,7 +264,7 @@ public partial class MainWindow : Window
                 var loaded = OcpPalette.Read(File.ReadAllBytes(palettePath)).Item2;
                 // Pens 0 to 16 are copied, 17 entries, so the border colour comes over along with
                 // the 16 inks; only the classic machine reads a companion .pal file.
-                for (int pen = 0; pen <= 16; pen++) palette[pen] = loaded[pen];
+                for (int pen = 0; pen <= Palette.BorderPen; pen++) palette[pen] = loaded[pen];
             }
             vm.ImportIntoActivePage(image, palette);
         });
@@ -1194,11 +1194,11 @@ public partial class MainWindow : Window
         if (dialog.ShowDialog() == true) vm.NewProject(dialog.Machine, dialog.Format);
     }
 
-    private void OnEditBorder(object sender, RoutedEventArgs e) => EditPenColor(16);
+    private void OnEditBorder(object sender, RoutedEventArgs e) => EditPenColor(Palette.BorderPen);
 
     private void EditPenColor(int pen)
     {
-        var title = pen == 16 ? Get("Picker.BorderTitle") : Format("Picker.InkTitle", pen);
+        var title = pen == Palette.BorderPen ? Get("Picker.BorderTitle") : Format("Picker.InkTitle", pen);
         var dialog = new ColorPickerDialog(this, title, vm.Palette[pen], vm.Profile);
         if (dialog.ShowDialog() == true) vm.SetPenColor(pen, dialog.Selected);
     }
