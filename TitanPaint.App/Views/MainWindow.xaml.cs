@@ -251,7 +251,7 @@ public partial class MainWindow : Window
             // A file with a 128-byte AMSDOS header carries that many bytes before the screen data,
             // so the header is left out of the size check: a 16 KB screen with a header is 16512
             // bytes on disc and counts as 16384.
-            int size = AmsdosHeader.TryParse(data) == null ? data.Length : data.Length - 128;
+            int size = AmsdosHeader.TryParse(data) == null ? data.Length : data.Length - AmsdosHeader.Size;
             // The message reports the needed size in whole kilobytes (16384 gives 16) next to the
             // actual byte count.
             if (size < vm.Format.MemorySize)
@@ -337,7 +337,7 @@ public partial class MainWindow : Window
             }) && result != null)
         {
             MessageDialog.ShowInfo(this, Get("Scp.Title"),
-                Format(vm.IsClassic ? "Scp.Done" : "Scp.DonePlus", Path.GetFileName(path), result.File.Length - 128,
+                Format(vm.IsClassic ? "Scp.Done" : "Scp.DonePlus", Path.GetFileName(path), result.File.Length - AmsdosHeader.Size,
                     result.Address.ToString("X4"), result.BasicLine(cpcName)),
                 result.BasicLine(cpcName), Get("Scp.CopyLine"));
         }
