@@ -434,7 +434,7 @@ public partial class MainWindow : Window
             }) || result == null)
             return;
         MessageDialog.ShowInfo(this, Get("Sprites.Title"),
-            Format("Sprites.Done", result.Count, result.Count * 256, Path.GetFileName(path), Path.GetFileName(palettePath)), null, null);
+            Format("Sprites.Done", result.Count, result.Count * SpriteFile.BytesPerSprite, Path.GetFileName(path), Path.GetFileName(palettePath)), null, null);
     }
 
     private bool RefuseForSprites()
