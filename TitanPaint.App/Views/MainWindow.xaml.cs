@@ -261,7 +261,7 @@ public partial class MainWindow : Window
             string palettePath = Path.ChangeExtension(path, ".pal");
             if (vm.IsClassic && File.Exists(palettePath))
             {
-                var loaded = OcpPalette.Read(File.ReadAllBytes(palettePath)).Item2;
+                var loaded = OcpPalette.Read(File.ReadAllBytes(palettePath)).Palette;
                 // Pens 0 to 16 are copied, 17 entries, so the border colour comes over along with
                 // the 16 inks; only the classic machine reads a companion .pal file.
                 for (int pen = 0; pen <= Palette.BorderPen; pen++) palette[pen] = loaded[pen];
@@ -603,7 +603,7 @@ public partial class MainWindow : Window
         var dialog = new OpenFileDialog { Filter = Get("File.FilterPal"), InitialDirectory = lastFolder };
         if (dialog.ShowDialog(this) != true) return;
         string path = dialog.FileName;
-        TryFile(path, true, () => vm.ReplacePalette(OcpPalette.Read(File.ReadAllBytes(path)).Item2));
+        TryFile(path, true, () => vm.ReplacePalette(OcpPalette.Read(File.ReadAllBytes(path)).Palette));
     }
 
     public FrameworkElement? GridSettingsPanel => gridPopup?.Child as FrameworkElement;
