@@ -659,7 +659,7 @@ public partial class MainWindow : Window
         // The Byte and Char presets depend on the current screen mode, so they are computed on
         // click rather than when the popup is built.
         AddPreset(Get("Grid.Byte"), () => (ScreenModeInfo.PixelsPerByte(vm.Format.Mode), 1));
-        AddPreset(Get("Grid.Char"), () => (ScreenModeInfo.PixelsPerByte(vm.Format.Mode) * 2, 8));
+        AddPreset(Get("Grid.Char"), () => (ScreenModeInfo.PixelsPerByte(vm.Format.Mode) * 2, ScreenFormat.ScanlinesPerRow));
         AddPreset("8 × 8", () => (8, 8));
         AddPreset("16 × 16", () => (16, 16));
         AddPreset("32 × 32", () => (32, 32));
