@@ -17,6 +17,7 @@ using TitanPaint.App.ViewModels;
 using TitanPaint.Core.Codecs;
 using TitanPaint.Core.Hardware;
 using TitanPaint.Core.Imaging;
+using TitanPaint.Core.Projects;
 using static TitanPaint.App.Services.Loc;
 
 namespace TitanPaint.App.Views;
@@ -120,7 +121,7 @@ public partial class MainWindow : Window
             menu.Items.Add(new Separator());
             menu.Items.Add(new TextBlock { Text = Get("Copy.DuplicateTo"), Style = (Style)FindResource("MenuSectionTitle") });
         }
-        for (int page = 0; page < 8; page++)
+        for (int page = 0; page < Project.PageCount; page++)
         {
             // The shown page is marked and disabled, since a page cannot be duplicated onto
             // itself.
@@ -148,7 +149,7 @@ public partial class MainWindow : Window
     {
         // Only pages other than the shown one that already hold a drawing are listed; blank pages
         // are overwritten without asking, and with none listed there is no prompt at all.
-        var overwritten = Enumerable.Range(0, 8)
+        var overwritten = Enumerable.Range(0, Project.PageCount)
             .Where(page => page != vm.ActivePage && !IsBlank(page))
             .Select(page => $"{page + 1} · {PageName(page, true)}")
             .ToList();
@@ -557,7 +558,7 @@ public partial class MainWindow : Window
 
     private void OnExportAllPng(object sender, RoutedEventArgs e)
     {
-        var pages = Enumerable.Range(0, 8).Where(page => !IsBlank(page)).ToList();
+        var pages = Enumerable.Range(0, Project.PageCount).Where(page => !IsBlank(page)).ToList();
         if (pages.Count == 0)
         {
             MessageDialog.ShowInfo(this, Get("File.ErrorTitle"), Get("File.NothingDrawn"), null, null);
@@ -995,7 +996,7 @@ public partial class MainWindow : Window
 
     private void BuildPagesMenu()
     {
-        for (int page = 0; page < 8; page++)
+        for (int page = 0; page < Project.PageCount; page++)
         {
             var item = new MenuItem
             {
