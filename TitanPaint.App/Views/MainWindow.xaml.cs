@@ -34,7 +34,6 @@ public partial class MainWindow : Window
         (ToolKind.Fill, "Icon.Fill", "F"), (ToolKind.Pipette, "Icon.Pipette", "I"),
     ];
 
-    private static readonly DependencyProperty ToggleButton_IsChecked = ToggleButton.IsCheckedProperty;
     private readonly EqualsConverter equals = new();
     private readonly MainViewModel vm;
     private string? lastFolder;
@@ -899,7 +898,7 @@ public partial class MainWindow : Window
         ToolTipService.SetShowOnDisabled(button, true);
         // The binding is one-way; checking the button sets the tool through the Checked handler
         // instead, and the converter compares the tool's name against the bound value.
-        button.SetBinding(ToggleButton_IsChecked, new Binding(nameof(MainViewModel.Tool))
+        button.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(MainViewModel.Tool))
         {
             Mode = BindingMode.OneWay,
             Converter = equals,
@@ -914,7 +913,7 @@ public partial class MainWindow : Window
         // Each toggle gets its own group name, so toggles never uncheck one another, and the
         // one-way binding keeps the check state tied to the view model after the click toggles it.
         var button = new RadioButton { Style = (Style)FindResource("ToolButton"), Content = FindResource(icon), GroupName = "Toggle." + nameKey, ToolTip = ToolTipFor(nameKey, key, hintKey) };
-        button.SetBinding(ToggleButton_IsChecked, new Binding(path) { Mode = BindingMode.OneWay });
+        button.SetBinding(ToggleButton.IsCheckedProperty, new Binding(path) { Mode = BindingMode.OneWay });
         button.Click += (_, _) => toggle();
         return button;
     }
@@ -932,7 +931,7 @@ public partial class MainWindow : Window
         };
         // Pixel lights when BrushMode is False and Brush when it is True, so exactly one of the
         // pair shows as checked.
-        button.SetBinding(ToggleButton_IsChecked, new Binding(nameof(MainViewModel.BrushMode))
+        button.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(MainViewModel.BrushMode))
         {
             Mode = BindingMode.OneWay,
             Converter = equals,
