@@ -125,7 +125,7 @@ public partial class CanvasView : UserControl
             // 2 units high, the border is added on both sides, and the total is scaled by level /
             // 2. For example, 256 pixels × 2 units at level 3 gives 768.
             double w = (f.Width * ScreenModeInfo.PixelWidthUnits(f.Mode) + b * 2 * f.BorderWidthUnits) * level / 2.0;
-            double h = (f.Height * 2 + b * (f.BorderTopUnits + f.BorderBottomUnits)) * level / 2.0;
+            double h = (f.Height * ScreenModeInfo.PixelHeightUnits + b * (f.BorderTopUnits + f.BorderBottomUnits)) * level / 2.0;
             // The last level that fits wins, so with levels in rising order it is the largest. If
             // none fits, the first level is kept.
             if (w <= viewportW && h <= viewportH) fit = level;
@@ -144,8 +144,8 @@ public partial class CanvasView : UserControl
             return;
         }
         defaultPending = fitPending = false;
-        if (vm.Zoom == 3) UpdateLayoutSizes();
-        else vm.Zoom = 3; // the property change resizes the layout
+        if (vm.Zoom == MainViewModel.DefaultZoom) UpdateLayoutSizes();
+        else vm.Zoom = MainViewModel.DefaultZoom; // the property change resizes the layout
         // The layout must run first so ScrollableWidth and ScrollableHeight belong to the new size
         // before the view is centred.
         UpdateLayout();
@@ -209,7 +209,7 @@ public partial class CanvasView : UserControl
         // Horizontal and vertical sizes come from device pixels and are divided by each axis's own
         // DPI scale, so an image pixel covers whole device pixels.
         double devicePerImage = ScreenModeInfo.PixelWidthUnits(vm!.Format.Mode) * vm.Scale;
-        double devicePerRow = 2 * (double)vm.Scale;
+        double devicePerRow = ScreenModeInfo.PixelHeightUnits * vm.Scale;
         return (devicePerImage / dpi.DpiScaleX, devicePerRow / dpi.DpiScaleY);
     }
 
@@ -367,7 +367,7 @@ public partial class CanvasView : UserControl
         var (pixelW, pixelH) = PixelSizeDip();
         var dpi = VisualTreeHelper.GetDpi(this);
         var area = vm.IsDrawingZone ? null : vm.RetouchBrushArea(x, y);
-        var rect = area is { } a ? a : new PixelRect(x, y, x, y);
+        var rect = area ?? new PixelRect(x, y, x, y);
         // The threshold is measured in device pixels, not DIPs. A larger retouch area is always
         // marked.
         if (pixelW * dpi.DpiScaleX < 3 && rect.Width == 1 && rect.Height == 1)

@@ -17,6 +17,7 @@ using TitanPaint.App.ViewModels;
 using TitanPaint.Core.Codecs;
 using TitanPaint.Core.Hardware;
 using TitanPaint.Core.Imaging;
+using TitanPaint.Core.Projects;
 using static TitanPaint.App.Services.Loc;
 
 namespace TitanPaint.App.Views;
@@ -33,7 +34,6 @@ public partial class MainWindow : Window
         (ToolKind.Fill, "Icon.Fill", "F"), (ToolKind.Pipette, "Icon.Pipette", "I"),
     ];
 
-    private static readonly DependencyProperty ToggleButton_IsChecked = ToggleButton.IsCheckedProperty;
     private readonly EqualsConverter equals = new();
     private readonly MainViewModel vm;
     private string? lastFolder;
@@ -120,7 +120,7 @@ public partial class MainWindow : Window
             menu.Items.Add(new Separator());
             menu.Items.Add(new TextBlock { Text = Get("Copy.DuplicateTo"), Style = (Style)FindResource("MenuSectionTitle") });
         }
-        for (int page = 0; page < 8; page++)
+        for (int page = 0; page < Project.PageCount; page++)
         {
             // The shown page is marked and disabled, since a page cannot be duplicated onto
             // itself.
@@ -148,7 +148,7 @@ public partial class MainWindow : Window
     {
         // Only pages other than the shown one that already hold a drawing are listed; blank pages
         // are overwritten without asking, and with none listed there is no prompt at all.
-        var overwritten = Enumerable.Range(0, 8)
+        var overwritten = Enumerable.Range(0, Project.PageCount)
             .Where(page => page != vm.ActivePage && !IsBlank(page))
             .Select(page => $"{page + 1} · {PageName(page, true)}")
             .ToList();
@@ -251,7 +251,7 @@ public partial class MainWindow : Window
             // A file with a 128-byte AMSDOS header carries that many bytes before the screen data,
             // so the header is left out of the size check: a 16 KB screen with a header is 16512
             // bytes on disc and counts as 16384.
-            int size = AmsdosHeader.TryParse(data) == null ? data.Length : data.Length - 128;
+            int size = AmsdosHeader.TryParse(data) == null ? data.Length : data.Length - AmsdosHeader.Size;
             // The message reports the needed size in whole kilobytes (16384 gives 16) next to the
             // actual byte count.
             if (size < vm.Format.MemorySize)
@@ -261,10 +261,10 @@ public partial class MainWindow : Window
             string palettePath = Path.ChangeExtension(path, ".pal");
             if (vm.IsClassic && File.Exists(palettePath))
             {
-                var loaded = OcpPalette.Read(File.ReadAllBytes(palettePath)).Item2;
+                var loaded = OcpPalette.Read(File.ReadAllBytes(palettePath)).Palette;
                 // Pens 0 to 16 are copied, 17 entries, so the border colour comes over along with
                 // the 16 inks; only the classic machine reads a companion .pal file.
-                for (int pen = 0; pen <= 16; pen++) palette[pen] = loaded[pen];
+                for (int pen = 0; pen <= Palette.BorderPen; pen++) palette[pen] = loaded[pen];
             }
             vm.ImportIntoActivePage(image, palette);
         });
@@ -337,7 +337,7 @@ public partial class MainWindow : Window
             }) && result != null)
         {
             MessageDialog.ShowInfo(this, Get("Scp.Title"),
-                Format(vm.IsClassic ? "Scp.Done" : "Scp.DonePlus", Path.GetFileName(path), result.File.Length - 128,
+                Format(vm.IsClassic ? "Scp.Done" : "Scp.DonePlus", Path.GetFileName(path), result.File.Length - AmsdosHeader.Size,
                     result.Address.ToString("X4"), result.BasicLine(cpcName)),
                 result.BasicLine(cpcName), Get("Scp.CopyLine"));
         }
@@ -434,7 +434,7 @@ public partial class MainWindow : Window
             }) || result == null)
             return;
         MessageDialog.ShowInfo(this, Get("Sprites.Title"),
-            Format("Sprites.Done", result.Count, result.Count * 256, Path.GetFileName(path), Path.GetFileName(palettePath)), null, null);
+            Format("Sprites.Done", result.Count, result.Count * SpriteFile.BytesPerSprite, Path.GetFileName(path), Path.GetFileName(palettePath)), null, null);
     }
 
     private bool RefuseForSprites()
@@ -557,7 +557,7 @@ public partial class MainWindow : Window
 
     private void OnExportAllPng(object sender, RoutedEventArgs e)
     {
-        var pages = Enumerable.Range(0, 8).Where(page => !IsBlank(page)).ToList();
+        var pages = Enumerable.Range(0, Project.PageCount).Where(page => !IsBlank(page)).ToList();
         if (pages.Count == 0)
         {
             MessageDialog.ShowInfo(this, Get("File.ErrorTitle"), Get("File.NothingDrawn"), null, null);
@@ -603,7 +603,7 @@ public partial class MainWindow : Window
         var dialog = new OpenFileDialog { Filter = Get("File.FilterPal"), InitialDirectory = lastFolder };
         if (dialog.ShowDialog(this) != true) return;
         string path = dialog.FileName;
-        TryFile(path, true, () => vm.ReplacePalette(OcpPalette.Read(File.ReadAllBytes(path)).Item2));
+        TryFile(path, true, () => vm.ReplacePalette(OcpPalette.Read(File.ReadAllBytes(path)).Palette));
     }
 
     public FrameworkElement? GridSettingsPanel => gridPopup?.Child as FrameworkElement;
@@ -659,7 +659,7 @@ public partial class MainWindow : Window
         // The Byte and Char presets depend on the current screen mode, so they are computed on
         // click rather than when the popup is built.
         AddPreset(Get("Grid.Byte"), () => (ScreenModeInfo.PixelsPerByte(vm.Format.Mode), 1));
-        AddPreset(Get("Grid.Char"), () => (ScreenModeInfo.PixelsPerByte(vm.Format.Mode) * 2, 8));
+        AddPreset(Get("Grid.Char"), () => (ScreenModeInfo.PixelsPerByte(vm.Format.Mode) * 2, ScreenFormat.ScanlinesPerRow));
         AddPreset("8 × 8", () => (8, 8));
         AddPreset("16 × 16", () => (16, 16));
         AddPreset("32 × 32", () => (32, 32));
@@ -898,7 +898,7 @@ public partial class MainWindow : Window
         ToolTipService.SetShowOnDisabled(button, true);
         // The binding is one-way; checking the button sets the tool through the Checked handler
         // instead, and the converter compares the tool's name against the bound value.
-        button.SetBinding(ToggleButton_IsChecked, new Binding(nameof(MainViewModel.Tool))
+        button.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(MainViewModel.Tool))
         {
             Mode = BindingMode.OneWay,
             Converter = equals,
@@ -913,7 +913,7 @@ public partial class MainWindow : Window
         // Each toggle gets its own group name, so toggles never uncheck one another, and the
         // one-way binding keeps the check state tied to the view model after the click toggles it.
         var button = new RadioButton { Style = (Style)FindResource("ToolButton"), Content = FindResource(icon), GroupName = "Toggle." + nameKey, ToolTip = ToolTipFor(nameKey, key, hintKey) };
-        button.SetBinding(ToggleButton_IsChecked, new Binding(path) { Mode = BindingMode.OneWay });
+        button.SetBinding(ToggleButton.IsCheckedProperty, new Binding(path) { Mode = BindingMode.OneWay });
         button.Click += (_, _) => toggle();
         return button;
     }
@@ -931,7 +931,7 @@ public partial class MainWindow : Window
         };
         // Pixel lights when BrushMode is False and Brush when it is True, so exactly one of the
         // pair shows as checked.
-        button.SetBinding(ToggleButton_IsChecked, new Binding(nameof(MainViewModel.BrushMode))
+        button.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(MainViewModel.BrushMode))
         {
             Mode = BindingMode.OneWay,
             Converter = equals,
@@ -995,7 +995,7 @@ public partial class MainWindow : Window
 
     private void BuildPagesMenu()
     {
-        for (int page = 0; page < 8; page++)
+        for (int page = 0; page < Project.PageCount; page++)
         {
             var item = new MenuItem
             {
@@ -1194,11 +1194,11 @@ public partial class MainWindow : Window
         if (dialog.ShowDialog() == true) vm.NewProject(dialog.Machine, dialog.Format);
     }
 
-    private void OnEditBorder(object sender, RoutedEventArgs e) => EditPenColor(16);
+    private void OnEditBorder(object sender, RoutedEventArgs e) => EditPenColor(Palette.BorderPen);
 
     private void EditPenColor(int pen)
     {
-        var title = pen == 16 ? Get("Picker.BorderTitle") : Format("Picker.InkTitle", pen);
+        var title = pen == Palette.BorderPen ? Get("Picker.BorderTitle") : Format("Picker.InkTitle", pen);
         var dialog = new ColorPickerDialog(this, title, vm.Palette[pen], vm.Profile);
         if (dialog.ShowDialog() == true) vm.SetPenColor(pen, dialog.Selected);
     }

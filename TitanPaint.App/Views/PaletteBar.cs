@@ -202,7 +202,7 @@ public sealed class PaletteBar : Grid
         borderSwatch.MouseLeftButtonDown += (_, e) =>
         {
             // 16 stands for the border in EditColorRequested, after inks 0-15.
-            EditColorRequested?.Invoke(this, 16);
+            EditColorRequested?.Invoke(this, Palette.BorderPen);
             e.Handled = true;
         };
         borderSwatch.MouseRightButtonDown += (_, e) =>
@@ -297,7 +297,7 @@ public sealed class PaletteBar : Grid
         }
         // The swatch's thick border shows the page border color, leaving the backdrop visible in
         // the middle.
-        borderSwatch.BorderBrush = (Brush)PageBitmap.ToBrush(vm.Palette.Border, vm.Profile);
+        borderSwatch.BorderBrush = PageBitmap.ToBrush(vm.Palette.Border, vm.Profile);
         UpdateSelection();
         UpdateRecolorGlyph();
     }

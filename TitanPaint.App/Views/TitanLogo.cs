@@ -52,15 +52,15 @@ public sealed class TitanLogo : FrameworkElement
                         int column = origin + col;
                         double x = x0 + column * Block, y = row * Block;
                         if (pass == 0)
-                            dc.DrawRectangle(shadow, null, new Rect(x + 4, y + 4, Block - 1.5, Block - 1.5));
+                            dc.DrawRectangle(shadow, null, new Rect(x + 4, y + 4, Block - Gap, Block - Gap));
                         else
                         {
                             // Gradient runs diagonally: each row shifts the hue by 0.6 column.
                             // Example: column 10, row 5 gives (10+3)/31*12 = 5.03, so index 5.
                             int index = (int)((column + row * 0.6) / 31.0 * Rainbow.Length) % Rainbow.Length;
-                            dc.DrawRectangle(new SolidColorBrush(Cpc(Rainbow[index])), null, new Rect(x, y, Block - 1.5, Block - 1.5));
+                            dc.DrawRectangle(new SolidColorBrush(Cpc(Rainbow[index])), null, new Rect(x, y, Block - Gap, Block - Gap));
                             // Highlight across the top 3 pixels of each block.
-                            dc.DrawRectangle(shine, null, new Rect(x, y, Block - 1.5, 3));
+                            dc.DrawRectangle(shine, null, new Rect(x, y, Block - Gap, 3));
                         }
                     }
 
@@ -76,10 +76,10 @@ public sealed class TitanLogo : FrameworkElement
         dc.DrawText(wordText, new Point((ActualWidth - wordText.Width) / 2, wordTop));
 
         // Under the wordmark: one segment per firmware colour.
-        double step = Columns * Block / Columns;
+        double step = Columns * Block / HardwareColor.ClassicColorCount;
         // Strip sits 84 pixels below the wordmark's top, clear of the 66-point text.
         double wordBottom = wordTop + 84;
-        for (int i = 0; i < Columns; i++)
+        for (int i = 0; i < HardwareColor.ClassicColorCount; i++)
             dc.DrawRectangle(new SolidColorBrush(Cpc(i)), null, new Rect(x0 + i * step, wordBottom, step - 1, 6));
     }
 
