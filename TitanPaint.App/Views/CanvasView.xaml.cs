@@ -286,7 +286,7 @@ public partial class CanvasView : UserControl
         // Move events that stay inside the last pixel are dropped, so the editor gets each pixel
         // of a stroke once. The int.MinValue starting values let the first move of a stroke go
         // through.
-        if (strokeButton is not { } button || (x == lastPixelX && y == lastPixelY)) return;
+        if (strokeButton is null || (x == lastPixelX && y == lastPixelY)) return;
         lastPixelX = x;
         lastPixelY = y;
         vm.StrokeMove(x, y, Keyboard.Modifiers.HasFlag(ModifierKeys.Shift));
