@@ -83,10 +83,10 @@ public static class Retouch
         widthY = Math.Max(0, widthY);
         if (widthX == 0 && widthY == 0) return 0;
         int width = source.Width, height = source.Height;
-        var ink0 = new bool[width * height];
+        var seed = new bool[width * height];
         for (int y = 0; y < height; y++)
         for (int x = 0; x < width; x++)
-            ink0[y * width + x] = (source[x, y] != background) == outside;
+            seed[y * width + x] = (source[x, y] != background) == outside;
 
         var spread = new Dictionary<int, bool[]>();
         // Horizontal spread by a row prefix sum, cached per reach because several brush rows share
@@ -98,7 +98,7 @@ public static class Retouch
             var prefix = new int[width + 1];
             for (int y = 0; y < height; y++)
             {
-                for (int x = 0; x < width; x++) prefix[x + 1] = prefix[x] + (ink0[y * width + x] ? 1 : 0);
+                for (int x = 0; x < width; x++) prefix[x + 1] = prefix[x] + (seed[y * width + x] ? 1 : 0);
                 for (int x = 0; x < width; x++)
                     r[y * width + x] = prefix[Math.Min(width, x + reach + 1)] - prefix[Math.Max(0, x - reach)] > 0;
             }
@@ -125,7 +125,7 @@ public static class Retouch
         int changed = 0;
         for (int y = zone.Y0; y <= zone.Y1; y++)
         for (int x = zone.X0; x <= zone.X1; x++)
-            if (!ink0[y * width + x] && marked[y * width + x] && target[x, y] != ink)
+            if (!seed[y * width + x] && marked[y * width + x] && target[x, y] != ink)
             {
                 target[x, y] = ink;
                 changed++;
